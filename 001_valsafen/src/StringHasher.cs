@@ -1,0 +1,19 @@
+internal sealed class StringHasher
+{
+	/// <summary>
+	/// FNV-1a 32-bit hash over the UTF-16 chars, not bytes. Null hashes to 0.
+	/// </summary>
+	internal static uint ComputeStringHash(string s)
+	{
+		uint num = 0u;
+		if (s != null)
+		{
+			num = 2166136261u;
+			for (int i = 0; i < s.Length; i++)
+			{
+				num = (uint)((int)s[i] ^ (int)num) * 16777619u;
+			}
+		}
+		return num;
+	}
+}

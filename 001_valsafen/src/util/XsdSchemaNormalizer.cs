@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Xml;
+using System.Xml.Schema;
+
+namespace valsafen.util {
+    public class XsdSchemaNormalizer{
+        /// <summary>
+        /// Compiles the schema at url and its includes into one document. The writer must be a
+        /// StringWriter-like type whose ToString returns the written text, and it is closed here.
+        /// </summary>
+        public static XmlDocument NormalizeXmlSchema(string url, TextWriter writer){
+            XmlDocument doc = null;
+            try{
+                
+                XmlSchemaSet schemaSet = new XmlSchemaSet();
+                schemaSet.Add(XmlSchema.Read(XmlReader.Create(url), null));
+                schemaSet.Compile();
+                doc = new XmlDocument();
+                foreach (XmlSchema xs in schemaSet.Schemas()) {
+                    XmlSchemaIncludeNormalizer.BuildIncludeFreeXmlSchema(xs).Write(writer);
+                    // The writer holds all text written so far, so each later schema is loaded
+                    // together with the previous ones, and the loaded document is replaced each
+                    // time.
+                    StringReader sr = new StringReader(writer.ToString());
+                    doc.Load(sr);
+                    sr.Close();
+                    sr.Dispose();
+                }
+                writer.Close();
+                writer.Dispose();
+                return doc;
+            } catch (Exception ex) {
+                throw new Exception(ex.Message, ex);
+            }
+        }
+    }
+}
