@@ -14,6 +14,7 @@ namespace valsafen.util {
             try{
                 
                 XmlSchemaSet schemaSet = new XmlSchemaSet();
+                schemaSet.XmlResolver = new XmlUrlResolver();
                 schemaSet.Add(XmlSchema.Read(XmlReader.Create(url), null));
                 schemaSet.Compile();
                 doc = new XmlDocument();

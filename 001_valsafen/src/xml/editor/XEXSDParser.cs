@@ -88,8 +88,12 @@ namespace valsafen.xml.editor
 
                 // Merge may replace _xsdDoc with a normalized document when includes are present.
                 // It must run before the description is built, so that included definitions can be
-                // found. The namespace manager keeps the original name table.
+                // found. The normalized document may use another prefix, so the prefix and the
+                // namespace manager are taken again from it.
                 this.Merge();
+                _schemaPrefixOfNamespace = _xsdDoc.DocumentElement.GetPrefixOfNamespace(_schemaNamespaceURI);
+                _xnm = new XmlNamespaceManager(_xsdDoc.NameTable);
+                _xnm.AddNamespace(_schemaPrefixOfNamespace, _schemaNamespaceURI);
 
                 this.CreateConfigDocument();
                 // Must run after CreateConfigDocument, because the wildcard key selectors
@@ -398,12 +402,15 @@ namespace valsafen.xml.editor
                 XmlNode complexTypeSimpleContent = xsdComplexType.SelectSingleNode("./" + GetElementNameWithNamespace("simpleContent"), _xnm);
 
 
-                // The attributes and annotation of a named type go on its shared entry. An inline
-                // type puts its attributes directly on the element.
+                // The attributes and annotation of a named type go on its shared entry, once. An
+                // inline type puts its attributes directly on the element.
                 if (configNodeCT != null)
                 {
-                    HandleAttributes(xsdComplexType, configNodeCT);
-                    HandleAnnotation(xsdComplexType, configNodeCT);
+                    if (configForComplexTypeAppended)
+                    {
+                        HandleAttributes(xsdComplexType, configNodeCT);
+                        HandleAnnotation(xsdComplexType, configNodeCT);
+                    }
                 }
                 else
                     HandleAttributes(xsdComplexType, configNode);
