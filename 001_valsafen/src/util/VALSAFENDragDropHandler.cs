@@ -22,12 +22,13 @@ namespace valsafen.util {
         #endregion
         #region constructor
         /// <summary>
-        /// MouseMove is hooked here, so drags start from this class. MouseDown is not hooked, so
-        /// the start point comes from LastMouseDown unless it is set elsewhere.
+        /// MouseMove and the mouse press are hooked here, so drags start from this class, measured
+        /// from the point where the left button went down.
         /// </summary>
         public VALSAFENDragDropHandler(Control obj) {
             _dragDropControlObject = obj;
             _dragDropControlObject.AllowDrop = true;
+            _dragDropControlObject.PreviewMouseDown += new MouseButtonEventHandler(obj_MouseDown);
             _dragDropControlObject.MouseMove += new MouseEventHandler(obj_MouseMove);
             _dragDropControlObject.DragOver += new DragEventHandler(obj_DragOver);
             _dragDropControlObject.Drop += new DragEventHandler(obj_Drop);

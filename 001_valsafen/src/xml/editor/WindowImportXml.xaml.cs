@@ -166,6 +166,7 @@ namespace valsafen.xml.editor
                             var insertIndex = ((TreeView) item.Parent).Items.IndexOf(item);
                             addedItem = handler.AddItem(xmlDocumentImported.DocumentElement, null, null, insertIndex,
                                 xiInclude);
+                            handler.RemoveItem((TreeView) item.Parent, item);
                         }
                     }
 

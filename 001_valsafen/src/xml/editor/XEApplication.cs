@@ -21,6 +21,15 @@ namespace valsafen.xml.editor
         }
 
         /// <summary>
+        /// Program start: runs the application, which opens the main window in OnStartup.
+        /// </summary>
+        [STAThread]
+        public static void Main()
+        {
+            new XEApplication().Run();
+        }
+
+        /// <summary>
         /// OnStartup
         /// </summary>
         /// <param name="e"></param>

@@ -234,6 +234,7 @@ namespace valsafen.xml.editor {
 
             alert.Loaded += EventDesktopAlertLoaded;
             alert.Closed += EventDesktopAlertClosed;
+            alert.Show();
         }
 
         /// <summary>
