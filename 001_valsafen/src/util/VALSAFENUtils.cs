@@ -16,7 +16,7 @@ namespace valsafen.util {
         /// show exception handler window
         /// </summary>
         /// <param name="e"></param>
-        public static void ShowException(Exception e) {
+        public static void ShowException(this Exception e) {
             if (e == null) {
                 MessageBox.Show("Exception ist NULL", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;

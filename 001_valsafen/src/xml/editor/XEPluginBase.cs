@@ -159,6 +159,66 @@ namespace valsafen.xml.editor {
         }
 
         /// <summary>
+        /// Checks JavaHome and the Java executable, showing the matching error; true when Java
+        /// can be started.
+        /// </summary>
+        public bool CheckJava() {
+            if (String.IsNullOrEmpty(Settings.Default.JavaHome)) {
+                this.ShowJavaHomeErrorMessage();
+                return false;
+            }
+            if (!File.Exists(this.JavaExe)) {
+                this.ShowJavaExeErrorMessage();
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The jars of the plug-in's lib folder, "(plug-in folder)/(plug-in name)/lib/*", as a
+        /// Java class path.
+        /// </summary>
+        public String GetJavaClassPath(System.Reflection.Assembly assembly, String executableNameWithoutExtension) {
+            return Path.Combine(Path.GetDirectoryName(assembly.Location), executableNameWithoutExtension, "lib", "*");
+        }
+
+        /// <summary>
+        /// Runs the program, collects its output and error lines with the duration into
+        /// ProcessOutput, and shows them in RichOutput when a window is open. True when it
+        /// exits with 0.
+        /// </summary>
+        public bool RunProcess(String fileName, String arguments, String workingDirectory) {
+            this.ProcessOutput = new List<string>();
+            DateTime start = DateTime.Now;
+            var psi = new System.Diagnostics.ProcessStartInfo(fileName, arguments) {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = workingDirectory ?? ""
+            };
+            this.ProcessOutput.Add(fileName + " " + arguments);
+            int exitCode;
+            using (var process = new System.Diagnostics.Process { StartInfo = psi }) {
+                process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (this.ProcessOutput) this.ProcessOutput.Add(e.Data); };
+                process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (this.ProcessOutput) this.ProcessOutput.Add(e.Data); };
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                process.WaitForExit();
+                exitCode = process.ExitCode;
+            }
+            if (exitCode != 0) {
+                this.ProcessOutput.Add("[ERROR] exit code " + exitCode);
+            }
+            this.ProcessOutput.Add(this.GetDurationMessage(start, DateTime.Now));
+            if (this.RichOutput != null) {
+                this.SetRichTextFromAutosave();
+            }
+            return exitCode == 0;
+        }
+
+        /// <summary>
         /// Override point for turning one output line into a paragraph. The base version returns
         /// null.
         /// </summary>

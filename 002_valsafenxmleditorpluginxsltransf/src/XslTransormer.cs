@@ -1,0 +1,330 @@
+#region
+
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Xml;
+using valsafen.util;
+
+#endregion
+
+namespace valsafen.xml.editor.plugin.xsl.transformer
+{
+    /// <summary>
+    /// Plug-in that transforms the open XML file with an XSL file: in Java with Saxon-HE's
+    /// command line, or with a command file of the profile.
+    /// </summary>
+    public class XslTransormer : XEPluginBase, IXEPlugin
+    {
+        #region Constants
+
+        public const string PROFILE_NEW_NAME = "New";
+        public const string NAME = "Xsl Transformer";
+        public const string SAXON_MAIN_CLASS = "net.sf.saxon.Transform";
+
+        #endregion
+
+        #region Constructors
+
+        public XslTransormer()
+        {
+            Title = NAME;
+            Extension = ".xml";
+            SetAutosaveNotificationWindowAsNormal();
+        }
+
+        #endregion
+
+        #region IXEPlugin
+
+        public string ToolBarName { get { return NAME; } }
+
+        public string MenuBarName { get { return NAME; } }
+
+        public string ContextMenuName { get { return NAME; } }
+
+        public Assembly Assembly { get; set; }
+
+        public string ExecutableNameWithoutExtension { get; set; }
+
+        public Image ToolBarImage { get { return CreateImage(); } }
+
+        public Image MenuBarImage { get { return CreateImage(); } }
+
+        public ToolTip ToolBarToolTip { get { return new ToolTip { Content = "Transform the current XML file with XSL" }; } }
+
+        public ToolTip MenuBarToolTip { get { return ToolBarToolTip; } }
+
+        public MenuItem ContextMenuItem { get { return null; } }
+
+        public bool IsEnabled { get; set; }
+
+        public bool IsXmlTabDependent { get { return true; } }
+
+        public void ProcessCurrentTabXml(bool isNew, FileInfo xml, string xsd, XmlDocument doc)
+        {
+            IsNew = isNew;
+            XmlFile = xml;
+            XsdFilePath = xsd;
+            XmlDoc = doc;
+            new WindowMain { Handler = this, Owner = AppWindow }.Show();
+        }
+
+        /// <summary>
+        /// Transforms the saved file when its profile says so, with a desktop alert on request.
+        /// </summary>
+        public void AutosaveCurrentTabXml(FileInfo xml, string xsd)
+        {
+            InitUserSettings();
+            string profile = GetUserSettingValue(ConverterSettings.Default.Files2Profile, xml.FullName);
+            if (profile == null)
+            {
+                return;
+            }
+            ProfileValueResolver resolver = new ProfileValueResolver();
+            resolver.ResolveFromString(profile, GetUserSettingValue(ConverterSettings.Default.Profiles, profile));
+            if (!resolver.IsAutotransform)
+            {
+                return;
+            }
+            XmlFile = xml;
+            XsdFilePath = xsd;
+            SetProfileValues(resolver);
+            bool ok = Convert();
+            if (resolver.IsAutotransformNotification)
+            {
+                if (ok)
+                {
+                    SetAutosaveNotificationWindowAsNormal();
+                    CreateDesktopAlert(Title, xml.Name + " transformed" + (OutputFile == null ? "" : " to " + OutputFile.FullName));
+                }
+                else
+                {
+                    CreateDesktopAlertAsError(Title, "Transformation of " + xml.Name + " failed.");
+                }
+            }
+        }
+
+        #endregion
+
+        #region Properties
+
+        public string Profile { get; set; }
+
+        public bool IsCmdExecution { get; set; }
+
+        public string CmdFile { get; set; }
+
+        public string CmdFileArguments { get; set; }
+
+        public string XslFile { get; set; }
+
+        public string OutputDirectory { get; set; }
+
+        #endregion
+
+        #region Public Methods
+
+        public void SetProfileValues(ProfileValueResolver resolver)
+        {
+            Profile = resolver.Profile;
+            IsCmdExecution = resolver.IsCmdExecution;
+            CmdFile = resolver.CmdFile;
+            CmdFileArguments = resolver.CmdFileArguments;
+            XslFile = resolver.XslFile;
+            OutputDirectory = resolver.OutputDirectory;
+        }
+
+        public void InitUserSettings()
+        {
+            if (ConverterSettings.Default.Profiles == null)
+            {
+                ConverterSettings.Default.Profiles = new StringCollection();
+            }
+            if (ConverterSettings.Default.Files2Profile == null)
+            {
+                ConverterSettings.Default.Files2Profile = new StringCollection();
+            }
+            SetJavaHome();
+        }
+
+        /// <summary>
+        /// Runs the current profile; true when the transformation succeeded.
+        /// </summary>
+        public bool Convert()
+        {
+            string outputDirectory = string.IsNullOrEmpty(OutputDirectory) ? XmlFile.DirectoryName : OutputDirectory;
+            if (IsCmdExecution)
+            {
+                if (string.IsNullOrEmpty(CmdFile) || !File.Exists(CmdFile))
+                {
+                    ShowErrorMessage("Command file not found: " + CmdFile);
+                    return false;
+                }
+                OutputFile = null;
+                return RunProcess(CmdFile, CmdFileArguments, outputDirectory);
+            }
+            if (!CheckJava())
+            {
+                return false;
+            }
+            if (string.IsNullOrEmpty(XslFile) || !File.Exists(XslFile))
+            {
+                ShowErrorMessage("Xsl file not found: " + XslFile);
+                return false;
+            }
+            Extension = GetOutputExtension(XslFile);
+            OutputFile = new FileInfo(Path.Combine(outputDirectory, Path.GetFileNameWithoutExtension(XmlFile.Name) + Extension));
+            if (OutputFile.FullName.Equals(XmlFile.FullName, StringComparison.OrdinalIgnoreCase))
+            {
+                OutputFile = new FileInfo(Path.Combine(outputDirectory, Path.GetFileNameWithoutExtension(XmlFile.Name) + ".out" + Extension));
+            }
+            string arguments = "-cp \"" + GetJavaClassPath(Assembly ?? GetType().Assembly, ExecutableNameWithoutExtension ?? GetType().Assembly.GetName().Name) + "\" "
+                               + SAXON_MAIN_CLASS
+                               + " -s:\"" + XmlFile.FullName + "\" -xsl:\"" + XslFile + "\" -o:\"" + OutputFile.FullName + "\"";
+            return RunProcess(JavaExe, arguments, outputDirectory);
+        }
+
+        /// <summary>
+        /// Error lines in red, warnings in tomato, the rest in black.
+        /// </summary>
+        public override Paragraph CreateRichParagraph(string line)
+        {
+            Paragraph paragraph = new Paragraph(new Run(line)) { Margin = new System.Windows.Thickness(0) };
+            string lower = line.ToLowerInvariant();
+            paragraph.Foreground = lower.Contains("error") || lower.Contains("exception") ? ERROR_BRUSH
+                : lower.Contains("warn") ? WARNING_BRUSH : SUCCESS_BRUSH;
+            return paragraph;
+        }
+
+        #endregion
+
+        #region Private Methods
+
+        /// <summary>
+        /// The extension for the output of xsl:output's method: .html, .txt or .xml.
+        /// </summary>
+        private static string GetOutputExtension(string xslFile)
+        {
+            try
+            {
+                XmlDocument xsl = new XmlDocument();
+                xsl.Load(xslFile);
+                XmlElement output = xsl.DocumentElement.ChildNodes.OfType<XmlElement>()
+                    .FirstOrDefault(e => e.LocalName == "output" && e.NamespaceURI == "http://www.w3.org/1999/XSL/Transform");
+                string method = output == null ? "" : output.GetAttribute("method");
+                return method == "html" || method == "xhtml" ? ".html" : method == "text" ? ".txt" : ".xml";
+            }
+            catch (Exception)
+            {
+                return ".xml";
+            }
+        }
+
+        private static Image CreateImage()
+        {
+            return new Image
+            {
+                Width = 16,
+                Height = 16,
+                Source = (ImageSource)new XESystemIconConverter().Convert(null, null, "Application", null)
+            };
+        }
+
+        #endregion
+
+        #region ProfileValueResolver
+
+        /// <summary>
+        /// The values of one profile and their stored form: "key=value" pairs separated by ";",
+        /// with escaped values.
+        /// </summary>
+        public class ProfileValueResolver
+        {
+            public string Profile { get; set; }
+
+            public bool IsCmdExecution { get; set; }
+
+            public string CmdFile { get; set; }
+
+            public string CmdFileArguments { get; set; }
+
+            public string XslFile { get; set; }
+
+            public string OutputDirectory { get; set; }
+
+            public bool IsAutotransform { get; set; }
+
+            public bool IsAutotransformNotification { get; set; }
+
+            public void SetDefaults(string profile)
+            {
+                Profile = profile;
+                IsCmdExecution = false;
+                CmdFile = "";
+                CmdFileArguments = "";
+                XslFile = "";
+                OutputDirectory = "";
+                IsAutotransform = false;
+                IsAutotransformNotification = true;
+            }
+
+            /// <summary>
+            /// The default stylesheet is "default.xsl" in the plug-in's own folder, where one is
+            /// installed.
+            /// </summary>
+            public void SetDefaultXslFile()
+            {
+                Assembly assembly = typeof(XslTransormer).Assembly;
+                string file = Path.Combine(Path.GetDirectoryName(assembly.Location), assembly.GetName().Name, "default.xsl");
+                XslFile = File.Exists(file) ? file : "";
+            }
+
+            public string Convert2String()
+            {
+                return "IsCmdExecution=" + IsCmdExecution
+                       + ";CmdFile=" + Uri.EscapeDataString(CmdFile ?? "")
+                       + ";CmdFileArguments=" + Uri.EscapeDataString(CmdFileArguments ?? "")
+                       + ";XslFile=" + Uri.EscapeDataString(XslFile ?? "")
+                       + ";OutputDirectory=" + Uri.EscapeDataString(OutputDirectory ?? "")
+                       + ";IsAutotransform=" + IsAutotransform
+                       + ";IsAutotransformNotification=" + IsAutotransformNotification;
+            }
+
+            /// <summary>
+            /// Takes the profile's values from its stored form; missing values keep their
+            /// defaults.
+            /// </summary>
+            public void ResolveFromString(string name, string value)
+            {
+                SetDefaults(name);
+                foreach (string pair in (value ?? "").Split(';'))
+                {
+                    int eq = pair.IndexOf('=');
+                    if (eq < 0)
+                    {
+                        continue;
+                    }
+                    string v = Uri.UnescapeDataString(pair.Substring(eq + 1));
+                    switch (pair.Substring(0, eq))
+                    {
+                        case "IsCmdExecution": IsCmdExecution = bool.Parse(v); break;
+                        case "CmdFile": CmdFile = v; break;
+                        case "CmdFileArguments": CmdFileArguments = v; break;
+                        case "XslFile": XslFile = v; break;
+                        case "OutputDirectory": OutputDirectory = v; break;
+                        case "IsAutotransform": IsAutotransform = bool.Parse(v); break;
+                        case "IsAutotransformNotification": IsAutotransformNotification = bool.Parse(v); break;
+                    }
+                }
+            }
+        }
+
+        #endregion
+    }
+}
