@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Media;
 using System.Xml;
 using valsafen.util;
 
@@ -52,9 +51,9 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
 
         public string ExecutableNameWithoutExtension { get; set; }
 
-        public Image ToolBarImage { get { return CreateImage(); } }
+        public Image ToolBarImage { get { return CreatePluginImage(); } }
 
-        public Image MenuBarImage { get { return CreateImage(); } }
+        public Image MenuBarImage { get { return CreatePluginImage(); } }
 
         public ToolTip ToolBarToolTip { get { return new ToolTip { Content = "Transform the current XML file with XSL" }; } }
 
@@ -195,11 +194,7 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
         /// </summary>
         public override Paragraph CreateRichParagraph(string line)
         {
-            Paragraph paragraph = new Paragraph(new Run(line)) { Margin = new System.Windows.Thickness(0) };
-            string lower = line.ToLowerInvariant();
-            paragraph.Foreground = lower.Contains("error") || lower.Contains("exception") ? ERROR_BRUSH
-                : lower.Contains("warn") ? WARNING_BRUSH : SUCCESS_BRUSH;
-            return paragraph;
+            return CreateColouredParagraph(line);
         }
 
         #endregion
@@ -224,16 +219,6 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
             {
                 return ".xml";
             }
-        }
-
-        private static Image CreateImage()
-        {
-            return new Image
-            {
-                Width = 16,
-                Height = 16,
-                Source = (ImageSource)new XESystemIconConverter().Convert(null, null, "Application", null)
-            };
         }
 
         #endregion

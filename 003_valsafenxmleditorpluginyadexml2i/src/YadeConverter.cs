@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Media;
 using System.Xml;
 using valsafen.util;
 
@@ -51,9 +50,9 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
 
         public string ExecutableNameWithoutExtension { get; set; }
 
-        public Image ToolBarImage { get { return CreateImage(); } }
+        public Image ToolBarImage { get { return CreatePluginImage(); } }
 
-        public Image MenuBarImage { get { return CreateImage(); } }
+        public Image MenuBarImage { get { return CreatePluginImage(); } }
 
         public ToolTip ToolBarToolTip { get { return new ToolTip { Content = "Convert the current XML file to INI" }; } }
 
@@ -171,25 +170,7 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
         /// </summary>
         public override Paragraph CreateRichParagraph(string line)
         {
-            Paragraph paragraph = new Paragraph(new Run(line)) { Margin = new System.Windows.Thickness(0) };
-            string lower = line.ToLowerInvariant();
-            paragraph.Foreground = lower.Contains("error") || lower.Contains("exception") ? ERROR_BRUSH
-                : lower.Contains("warn") ? WARNING_BRUSH : SUCCESS_BRUSH;
-            return paragraph;
-        }
-
-        #endregion
-
-        #region Private Methods
-
-        private static Image CreateImage()
-        {
-            return new Image
-            {
-                Width = 16,
-                Height = 16,
-                Source = (ImageSource)new XESystemIconConverter().Convert(null, null, "Application", null)
-            };
+            return CreateColouredParagraph(line);
         }
 
         #endregion

@@ -219,6 +219,30 @@ namespace valsafen.xml.editor {
         }
 
         /// <summary>
+        /// A paragraph for one output line: error lines in the error brush, warnings in the
+        /// warning brush, the rest in the success brush.
+        /// </summary>
+        public Paragraph CreateColouredParagraph(String line) {
+            var paragraph = new Paragraph(new Run(line)) { Margin = new Thickness(0) };
+            var lower = line.ToLowerInvariant();
+            paragraph.Foreground = lower.Contains("error") || lower.Contains("exception") ? this.ERROR_BRUSH
+                : lower.Contains("warn") ? this.WARNING_BRUSH : this.SUCCESS_BRUSH;
+            return paragraph;
+        }
+
+        /// <summary>
+        /// A 16 x 16 image of the system's application icon for a plug-in's toolbar and menu
+        /// entries; a new one each time, since an image can stand in one place only.
+        /// </summary>
+        public static Image CreatePluginImage() {
+            return new Image {
+                Width = 16,
+                Height = 16,
+                Source = (ImageSource)new XESystemIconConverter().Convert(null, null, "Application", null)
+            };
+        }
+
+        /// <summary>
         /// Override point for turning one output line into a paragraph. The base version returns
         /// null.
         /// </summary>

@@ -145,7 +145,16 @@ namespace valsafen.xml.editor
             }
             else
             {
-                XmlDocument expanded = ContainsXInclude(Document) ? ExpandXIncludes(Document) : null;
+                XmlDocument expanded = null;
+                try
+                {
+                    expanded = ContainsXInclude(Document) ? ExpandXIncludes(Document) : null;
+                }
+                catch (Exception ex)
+                {
+                    // The file is then shown with its xi:include elements as they are.
+                    VALSAFENUtils.ShowException(ex);
+                }
                 XETreeViewItem root = AddItem(Document.DocumentElement, null, null);
                 AddItems((expanded ?? Document).DocumentElement.ChildNodes, root, expanded == null ? null : Document.DocumentElement.ChildNodes);
                 root.IsExpanded = true;
@@ -928,6 +937,10 @@ namespace valsafen.xml.editor
                 object[] tag = (object[])((MenuItem)sender).Tag;
                 string operation = (string)tag[0];
                 XETreeViewItem item = (XETreeViewItem)tag[1];
+                if (WindowMain.IsReadOnly && operation != OPERATION_COPY && operation != OPERATION_SHOW_XSD_ELEMENT)
+                {
+                    return;
+                }
                 switch (operation)
                 {
                     case OPERATION_CUT:

@@ -33,6 +33,7 @@ namespace valsafen.xml.editor.usercontrols
         {
             InitializeComponent();
             new XEDragDropHandlerListView(this, ListViewChilds);
+            Loaded += EventUCDetailsLoaded;
         }
 
         #endregion
@@ -79,7 +80,7 @@ namespace valsafen.xml.editor.usercontrols
                 }
 
                 string documentation = Handler.GetDocumentation(ConfigNode);
-                if (documentation.Length > 0)
+                if (documentation.Length > 0 && IsLoaded)
                 {
                     WebBrowserHelp.Visibility = Visibility.Visible;
                     XEUtils.SetWebBrowserAsHelp(WebBrowserHelp, documentation);
@@ -384,6 +385,22 @@ namespace valsafen.xml.editor.usercontrols
         #endregion
 
         #region Eventhandler
+
+        /// <summary>
+        /// The help browser can show a page only once the pane is in a window, so the details
+        /// are shown again then.
+        /// </summary>
+        private void EventUCDetailsLoaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                ShowDetails(TreeViewXml.SelectedItem as XETreeViewItem);
+            }
+            catch (Exception ex)
+            {
+                VALSAFENUtils.ShowException(ex);
+            }
+        }
 
         private void EventTreeViewSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
