@@ -67,6 +67,16 @@ namespace valsafen.Tests
             Assert.Equal("two", doc.SelectSingleNode("/root/nested/item").InnerText);
         }
 
+        [Theory]
+        [InlineData("<root " + XI + "><xi:include href=\"same.xml\" parse=\"binary\"/></root>")]
+        [InlineData("<root " + XI + "><xi:include/></root>")]
+        [InlineData("<root " + XI + "><xi:fallback/></root>")]
+        [InlineData("<root " + XI + "><xi:include href=\"nothere.xml\"><xi:fallback/><xi:fallback/></xi:include></root>")]
+        public void MalformedIncludesAreRejected(string xml)
+        {
+            Assert.Throws<XmlException>(() => Load(xml));
+        }
+
         [Fact]
         public void MissingResourceAndLoopAreErrors()
         {
