@@ -1,7 +1,6 @@
 #region
 
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -97,15 +96,8 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
             bool ok = Convert();
             if (resolver.IsAutotransformNotification)
             {
-                if (ok)
-                {
-                    SetAutosaveNotificationWindowAsNormal();
-                    CreateDesktopAlert(Title, xml.Name + " transformed" + (OutputFile == null ? "" : " to " + OutputFile.FullName));
-                }
-                else
-                {
-                    CreateDesktopAlertAsError(Title, "Transformation of " + xml.Name + " failed.");
-                }
+                CreateAutosaveAlert(ok, xml.Name + " transformed" + (OutputFile == null ? "" : " to " + OutputFile.FullName),
+                    "Transformation of " + xml.Name + " failed.");
             }
         }
 
@@ -141,15 +133,7 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
 
         public void InitUserSettings()
         {
-            if (ConverterSettings.Default.Profiles == null)
-            {
-                ConverterSettings.Default.Profiles = new StringCollection();
-            }
-            if (ConverterSettings.Default.Files2Profile == null)
-            {
-                ConverterSettings.Default.Files2Profile = new StringCollection();
-            }
-            SetJavaHome();
+            InitUserSettings(ConverterSettings.Default);
         }
 
         /// <summary>
@@ -183,7 +167,7 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
             {
                 OutputFile = new FileInfo(Path.Combine(outputDirectory, Path.GetFileNameWithoutExtension(XmlFile.Name) + ".out" + Extension));
             }
-            string arguments = "-cp \"" + GetJavaClassPath(Assembly ?? GetType().Assembly, ExecutableNameWithoutExtension ?? GetType().Assembly.GetName().Name) + "\" "
+            string arguments = "-cp \"" + GetJavaClassPath() + "\" "
                                + SAXON_MAIN_CLASS
                                + " -s:\"" + XmlFile.FullName + "\" -xsl:\"" + XslFile + "\" -o:\"" + OutputFile.FullName + "\"";
             return RunProcess(JavaExe, arguments, outputDirectory);
@@ -265,8 +249,7 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
             /// </summary>
             public void SetDefaultXslFile()
             {
-                Assembly assembly = typeof(XslTransormer).Assembly;
-                string file = Path.Combine(Path.GetDirectoryName(assembly.Location), assembly.GetName().Name, "default.xsl");
+                string file = Path.Combine(GetPluginDirectory(typeof(XslTransormer).Assembly), "default.xsl");
                 XslFile = File.Exists(file) ? file : "";
             }
 
@@ -288,23 +271,17 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
             public void ResolveFromString(string name, string value)
             {
                 SetDefaults(name);
-                foreach (string pair in (value ?? "").Split(';'))
+                foreach (var pair in ResolveProfileValues(value))
                 {
-                    int eq = pair.IndexOf('=');
-                    if (eq < 0)
+                    switch (pair.Key)
                     {
-                        continue;
-                    }
-                    string v = Uri.UnescapeDataString(pair.Substring(eq + 1));
-                    switch (pair.Substring(0, eq))
-                    {
-                        case "IsCmdExecution": IsCmdExecution = bool.Parse(v); break;
-                        case "CmdFile": CmdFile = v; break;
-                        case "CmdFileArguments": CmdFileArguments = v; break;
-                        case "XslFile": XslFile = v; break;
-                        case "OutputDirectory": OutputDirectory = v; break;
-                        case "IsAutotransform": IsAutotransform = bool.Parse(v); break;
-                        case "IsAutotransformNotification": IsAutotransformNotification = bool.Parse(v); break;
+                        case "IsCmdExecution": IsCmdExecution = bool.Parse(pair.Value); break;
+                        case "CmdFile": CmdFile = pair.Value; break;
+                        case "CmdFileArguments": CmdFileArguments = pair.Value; break;
+                        case "XslFile": XslFile = pair.Value; break;
+                        case "OutputDirectory": OutputDirectory = pair.Value; break;
+                        case "IsAutotransform": IsAutotransform = bool.Parse(pair.Value); break;
+                        case "IsAutotransformNotification": IsAutotransformNotification = bool.Parse(pair.Value); break;
                     }
                 }
             }

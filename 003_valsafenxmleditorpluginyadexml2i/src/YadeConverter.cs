@@ -1,7 +1,6 @@
 #region
 
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using System.Reflection;
 using System.Windows.Controls;
@@ -107,15 +106,7 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
             bool ok = Convert(xsd);
             if (resolver.IsAutotransformNotification)
             {
-                if (ok)
-                {
-                    SetAutosaveNotificationWindowAsNormal();
-                    CreateDesktopAlert(Title, xml.Name + " converted to " + OutputFile.FullName);
-                }
-                else
-                {
-                    CreateDesktopAlertAsError(Title, "Conversion of " + xml.Name + " failed.");
-                }
+                CreateAutosaveAlert(ok, xml.Name + " converted to " + OutputFile.FullName, "Conversion of " + xml.Name + " failed.");
             }
         }
 
@@ -136,15 +127,7 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
 
         public void InitUserSettings()
         {
-            if (ConverterSettings.Default.Profiles == null)
-            {
-                ConverterSettings.Default.Profiles = new StringCollection();
-            }
-            if (ConverterSettings.Default.Files2Profile == null)
-            {
-                ConverterSettings.Default.Files2Profile = new StringCollection();
-            }
-            SetJavaHome();
+            InitUserSettings(ConverterSettings.Default);
         }
 
         /// <summary>
@@ -159,7 +142,7 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
             }
             FileInfo source = XmlTmpFile ?? XmlFile;
             OutputFile = new FileInfo(Path.ChangeExtension(XmlFile.FullName, Extension));
-            string arguments = "-cp \"" + GetJavaClassPath(Assembly ?? GetType().Assembly, ExecutableNameWithoutExtension ?? GetType().Assembly.GetName().Name) + "\" "
+            string arguments = "-cp \"" + GetJavaClassPath() + "\" "
                                + CONVERTER_MAIN_CLASS
                                + " \"" + xsd + "\" \"" + source.FullName + "\" \"" + OutputFile.FullName + "\"";
             return RunProcess(JavaExe, arguments, XmlFile.DirectoryName);
@@ -207,18 +190,12 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
             public void ResolveFromString(string name, string value)
             {
                 SetDefaults(name);
-                foreach (string pair in (value ?? "").Split(';'))
+                foreach (var pair in ResolveProfileValues(value))
                 {
-                    int eq = pair.IndexOf('=');
-                    if (eq < 0)
+                    switch (pair.Key)
                     {
-                        continue;
-                    }
-                    string v = pair.Substring(eq + 1);
-                    switch (pair.Substring(0, eq))
-                    {
-                        case "IsAutotransform": IsAutotransform = bool.Parse(v); break;
-                        case "IsAutotransformNotification": IsAutotransformNotification = bool.Parse(v); break;
+                        case "IsAutotransform": IsAutotransform = bool.Parse(pair.Value); break;
+                        case "IsAutotransformNotification": IsAutotransformNotification = bool.Parse(pair.Value); break;
                     }
                 }
             }

@@ -82,7 +82,10 @@ namespace GotDotNet.XInclude
                 Expand(child, baseUri, sourceDoc);
         }
 
-        private static bool IsXInclude(XmlNode node)
+        /// <summary>
+        /// Whether the node is an xi:include element of either XInclude namespace.
+        /// </summary>
+        public static bool IsXInclude(XmlNode node)
         {
             return IsXIncludeElement(node, "include");
         }

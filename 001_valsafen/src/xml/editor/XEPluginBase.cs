@@ -175,11 +175,58 @@ namespace valsafen.xml.editor {
         }
 
         /// <summary>
-        /// The jars of the plug-in's lib folder, "(plug-in folder)/(plug-in name)/lib/*", as a
-        /// Java class path.
+        /// The plug-in's own folder beside its DLL: "(plug-in folder)/(DLL name without
+        /// extension)".
         /// </summary>
-        public String GetJavaClassPath(System.Reflection.Assembly assembly, String executableNameWithoutExtension) {
-            return Path.Combine(Path.GetDirectoryName(assembly.Location), executableNameWithoutExtension, "lib", "*");
+        public static String GetPluginDirectory(System.Reflection.Assembly assembly) {
+            return Path.Combine(Path.GetDirectoryName(assembly.Location), Path.GetFileNameWithoutExtension(assembly.Location));
+        }
+
+        /// <summary>
+        /// The jars of the plug-in's lib folder as a Java class path.
+        /// </summary>
+        public String GetJavaClassPath() {
+            return Path.Combine(GetPluginDirectory(this.GetType().Assembly), "lib", "*");
+        }
+
+        /// <summary>
+        /// Creates the plug-in's missing setting collections and finds the Java home.
+        /// </summary>
+        public void InitUserSettings(XEConverterSettings settings) {
+            if (settings.Profiles == null) {
+                settings.Profiles = new StringCollection();
+            }
+            if (settings.Files2Profile == null) {
+                settings.Files2Profile = new StringCollection();
+            }
+            SetJavaHome();
+        }
+
+        /// <summary>
+        /// The values of a stored profile, "key=value" pairs separated by ";" with escaped values.
+        /// </summary>
+        public static Dictionary<String, String> ResolveProfileValues(String value) {
+            var values = new Dictionary<String, String>();
+            foreach (String pair in (value ?? "").Split(';')) {
+                int eq = pair.IndexOf('=');
+                if (eq > -1) {
+                    values[pair.Substring(0, eq)] = Uri.UnescapeDataString(pair.Substring(eq + 1));
+                }
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// The desktop alert after an autosave run: the message, or the error message in the
+        /// error colours when the run failed.
+        /// </summary>
+        public void CreateAutosaveAlert(bool ok, String msg, String errorMsg) {
+            if (ok) {
+                this.SetAutosaveNotificationWindowAsNormal();
+                this.CreateDesktopAlert(this.Title, msg);
+            } else {
+                this.CreateDesktopAlertAsError(this.Title, errorMsg);
+            }
         }
 
         /// <summary>

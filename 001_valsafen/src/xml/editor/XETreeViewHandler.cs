@@ -249,7 +249,7 @@ namespace valsafen.xml.editor
             {
                 XmlNode u = j < raw.Count ? raw[j] : null;
                 j++;
-                if (u != null && IsXInclude(u))
+                if (u != null && XIncludingReader.IsXInclude(u))
                 {
                     XETreeViewItem included = AddItem(node, parent, u);
                     AddItems(node.ChildNodes, included, null);
@@ -409,12 +409,6 @@ namespace valsafen.xml.editor
             new WindowXInclude(this, item, operation, includeFile, xpointer) { Owner = WindowMain }.ShowDialog();
         }
 
-        private static bool IsXInclude(XmlNode node)
-        {
-            return node is XmlElement && node.LocalName == "include" &&
-                   (node.NamespaceURI == XEUtils.NAMESPACE_XINCLUDE || node.NamespaceURI == XEUtils.NAMESPACE_XINCLUDE_NEW);
-        }
-
         #endregion
 
         #region Paste
@@ -457,7 +451,7 @@ namespace valsafen.xml.editor
             XmlDocument tmp = new XmlDocument();
             tmp.AppendChild(tmp.ImportNode(node, true));
             XmlDocument expanded = ContainsXInclude(tmp) ? ExpandXIncludes(tmp) : null;
-            XmlNode xiInclude = IsXInclude(tmp.DocumentElement) ? tmp.DocumentElement : null;
+            XmlNode xiInclude = XIncludingReader.IsXInclude(tmp.DocumentElement) ? tmp.DocumentElement : null;
             XmlElement shown = (expanded ?? tmp).DocumentElement;
             XETreeViewItem item = AddItem(shown, parent, null, index, xiInclude);
             AddItems(shown.ChildNodes, item, xiInclude == null && expanded != null ? tmp.DocumentElement.ChildNodes : null);
@@ -608,9 +602,10 @@ namespace valsafen.xml.editor
         public string GetDocumentation(XmlNode config)
         {
             XmlNode doc = config == null ? null : config.SelectSingleNode("annotation/documentation");
-            if (doc == null && config != null && GetComplexType(config) != null)
+            XmlNode ct = doc == null ? GetComplexType(config) : null;
+            if (ct != null)
             {
-                doc = GetComplexType(config).SelectSingleNode("annotation/documentation");
+                doc = ct.SelectSingleNode("annotation/documentation");
             }
             if (doc == null)
             {
