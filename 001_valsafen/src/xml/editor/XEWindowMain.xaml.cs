@@ -169,6 +169,10 @@ namespace valsafen.xml.editor
                 }
             }
             TabControlLeft.Items.Remove(tab);
+            foreach (XEUsagesTabItem usages in TabControlUsages.Items.Cast<XEUsagesTabItem>().Where(u => u.ParentTab == tab).ToList())
+            {
+                Usages.CloseTab(usages);
+            }
             if (PasteObj != null && PasteObj.ucDetails == tab.UCDetails)
             {
                 PasteObj = null;
@@ -308,6 +312,15 @@ namespace valsafen.xml.editor
 
         #region Eventhandler
 
+        /// <summary>
+        /// The usages row takes its height while the panel is shown, so that the splitter
+        /// resizes it, and gives it back when the panel is hidden.
+        /// </summary>
+        private void EventGridUsagesIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            RowDefinitionUsages.Height = GridUsages.IsVisible ? new GridLength(200) : GridLength.Auto;
+        }
+
         private void EventTabControlLeftSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (e.OriginalSource == TabControlLeft)
@@ -387,6 +400,8 @@ namespace valsafen.xml.editor
             }
             catch (Exception ex)
             {
+                // A file that could not be saved stays open with its edits.
+                e.Cancel = true;
                 VALSAFENUtils.ShowException(ex);
             }
         }
