@@ -132,6 +132,8 @@ namespace valsafen.xml.editor
                         xiInclude = xmlDocument.DocumentElement;
                     }
                     XETreeViewItem addedItem = null;
+                    // The document takes the node as it was written, with its xi:include elements.
+                    XmlNode node = xiInclude == null && xmlDocument != null ? xmlDocument.DocumentElement : xmlDocumentImported.DocumentElement;
 
                     //  Depending on parameter either create the node as child node or replace existing selected node
                     if (operation.Equals("xml_editor_operation_import_xml_as_child"))
@@ -140,11 +142,11 @@ namespace valsafen.xml.editor
                         if (item == null)
                         {
                             handler.TabItem.TreeView.ContextMenu = null;
-                            addedItem = handler.AddItem(xmlDocumentImported.DocumentElement, null, null, 0, xiInclude);
+                            addedItem = handler.AddItem(node, null, null, 0, xiInclude);
                         }
                         else
                         {
-                            addedItem = handler.AddItem(xmlDocumentImported.DocumentElement, item, xiInclude);
+                            addedItem = handler.AddItem(node, item, xiInclude);
                         }
                     }
                     else if (item != null)
@@ -155,7 +157,7 @@ namespace valsafen.xml.editor
                         {
                             var addToNode = (XETreeViewItem) item.Parent;
                             var insertIndex = addToNode.Items.IndexOf(item);
-                            addedItem = handler.AddItem(xmlDocumentImported.DocumentElement, addToNode, null, insertIndex,
+                            addedItem = handler.AddItem(node, addToNode, null, insertIndex,
                                 xiInclude);
                             handler.RemoveItem(addToNode, item);
                         }
@@ -164,7 +166,7 @@ namespace valsafen.xml.editor
                             // The item sits directly in the tree, so the index comes from the
                             // TreeView's own Items and no parent item is passed.
                             var insertIndex = ((TreeView) item.Parent).Items.IndexOf(item);
-                            addedItem = handler.AddItem(xmlDocumentImported.DocumentElement, null, null, insertIndex,
+                            addedItem = handler.AddItem(node, null, null, insertIndex,
                                 xiInclude);
                             handler.RemoveItem((TreeView) item.Parent, item);
                         }

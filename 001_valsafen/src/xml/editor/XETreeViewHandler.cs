@@ -41,6 +41,8 @@ namespace valsafen.xml.editor
         public const string OPERATION_PASTE = "xml_editor_operation_paste";
         public const string OPERATION_DELETE = "xml_editor_operation_delete";
 
+        private const string XINCLUDE_MARK = "valsafen-xinclude-mark";
+
         #endregion
 
         #region Private Fields
@@ -139,11 +141,7 @@ namespace valsafen.xml.editor
             XmlDeclaration declaration = Document.FirstChild as XmlDeclaration;
             XmlEncoding = declaration != null && !string.IsNullOrEmpty(declaration.Encoding) ? declaration.Encoding : "utf-8";
 
-            if (Document.DocumentElement == null)
-            {
-                TreeView.ContextMenu = CreateEmptyTreeContextMenu();
-            }
-            else
+            if (Document.DocumentElement != null)
             {
                 XmlDocument expanded = null;
                 try
@@ -170,8 +168,8 @@ namespace valsafen.xml.editor
 
         /// <summary>
         /// Adds an item for node at index (-1 appends) under parent, or at the top when parent is
-        /// null. A node that is not yet in the document is copied into it, without its child
-        /// elements, which AddItems adds. With xiInclude the item shows node, the included
+        /// null. A node that is not yet in the document is copied into it whole; AddItems then
+        /// adds the items of its elements. With xiInclude the item shows node, the included
         /// content, and the xi:include element goes into the document. configNode, when given,
         /// replaces the lookup of the item's schema entry.
         /// </summary>
@@ -205,14 +203,7 @@ namespace valsafen.xml.editor
             }
             else
             {
-                model = Document.ImportNode(node, false);
-                foreach (XmlNode child in node.ChildNodes)
-                {
-                    if (child is XmlText || child is XmlCDataSection)
-                    {
-                        model.AppendChild(Document.ImportNode(child, true));
-                    }
-                }
+                model = Document.ImportNode(node, true);
                 InsertModelNode(model, parent, index);
                 item.Tag = model;
             }
@@ -237,29 +228,81 @@ namespace valsafen.xml.editor
         }
 
         /// <summary>
-        /// Adds an item for every element of expanded, with its children. unexpanded holds the
-        /// same elements before XInclude processing, or null: where it has an xi:include, the
-        /// expanded element is that include's content.
+        /// Adds the items of parent's child elements, with their children. Below included content
+        /// they are the elements of expanded. Elsewhere they are the child elements of parent's
+        /// node in the document; unexpanded, when they were expanded, holds them as they were
+        /// before (or a copy of them), and expanded what that gave: an xi:include among them shows
+        /// each element that it yields.
         /// </summary>
         public void AddItems(XmlNodeList expanded, XETreeViewItem parent, XmlNodeList unexpanded)
         {
-            List<XmlNode> raw = unexpanded == null ? new List<XmlNode>() : unexpanded.Cast<XmlNode>().Where(n => n is XmlElement).ToList();
-            int j = 0;
-            foreach (XmlNode node in expanded.Cast<XmlNode>().Where(n => n is XmlElement).ToList())
+            if (parent.IsXInclude)
             {
-                XmlNode u = j < raw.Count ? raw[j] : null;
-                j++;
-                if (u != null && XIncludingReader.IsXInclude(u))
+                foreach (XmlNode node in Elements(expanded))
                 {
-                    XETreeViewItem included = AddItem(node, parent, u);
-                    AddItems(node.ChildNodes, included, null);
+                    AddItems(node.ChildNodes, AddItem(node, parent, null), null);
+                }
+                return;
+            }
+            List<XmlNode> models = Elements(((XmlNode)parent.Tag).ChildNodes);
+            List<XmlNode> raw = unexpanded == null ? null : Elements(unexpanded);
+            List<List<XmlNode>> yielded = raw == null ? null : ExpandEach(raw, expanded);
+            for (int i = 0; i < models.Count; i++)
+            {
+                if (yielded != null && XIncludingReader.IsXInclude(models[i]))
+                {
+                    foreach (XmlNode node in yielded[i])
+                    {
+                        AddItems(node.ChildNodes, AddItem(node, parent, models[i]), null);
+                    }
                 }
                 else
                 {
-                    XETreeViewItem item = AddItem(u ?? node, parent, null);
-                    AddItems(node.ChildNodes, item, u == null ? null : u.ChildNodes);
+                    XETreeViewItem item = AddItem(models[i], parent, null);
+                    AddItems(yielded == null ? null : yielded[i][0].ChildNodes, item, raw == null ? null : raw[i].ChildNodes);
                 }
             }
+        }
+
+        private static List<XmlNode> Elements(XmlNodeList nodes)
+        {
+            return nodes == null ? new List<XmlNode>() : nodes.Cast<XmlNode>().Where(n => n is XmlElement).ToList();
+        }
+
+        /// <summary>
+        /// The elements that each raw element yields: its counterpart in expanded or, where an
+        /// xi:include is among them, what follows the mark put before it when its document is
+        /// expanded again.
+        /// </summary>
+        private List<List<XmlNode>> ExpandEach(List<XmlNode> raw, XmlNodeList expanded)
+        {
+            if (!raw.Any(XIncludingReader.IsXInclude))
+            {
+                return Elements(expanded).Select(e => new List<XmlNode> { e }).ToList();
+            }
+            List<XmlNode> marks = raw.Select(r => r.ParentNode.InsertBefore(r.OwnerDocument.CreateProcessingInstruction(XINCLUDE_MARK, ""), r)).ToList();
+            XmlDocument doc;
+            try
+            {
+                doc = ExpandXIncludes(raw[0].OwnerDocument);
+            }
+            finally
+            {
+                marks.ForEach(m => m.ParentNode.RemoveChild(m));
+            }
+            List<List<XmlNode>> yielded = new List<List<XmlNode>>();
+            foreach (XmlNode node in doc.SelectSingleNode("//processing-instruction('" + XINCLUDE_MARK + "')").ParentNode.ChildNodes)
+            {
+                if (node is XmlProcessingInstruction && node.Name == XINCLUDE_MARK)
+                {
+                    yielded.Add(new List<XmlNode>());
+                }
+                else if (node is XmlElement && yielded.Count > 0)
+                {
+                    yielded[yielded.Count - 1].Add(node);
+                }
+            }
+            return yielded;
         }
 
         /// <summary>
@@ -274,11 +317,12 @@ namespace valsafen.xml.editor
             {
                 model.ParentNode.RemoveChild(model);
             }
-            if (WindowMain.PasteObj == item && !item.IsCut)
+            if (IsAncestor(item, WindowMain.PasteObj))
             {
                 WindowMain.PasteObj = null;
             }
             TabItem.IsChanged = true;
+            UCDetails.ShowChilds();
         }
 
         public void ExpandItem(XETreeViewItem item, bool expand)
@@ -414,7 +458,8 @@ namespace valsafen.xml.editor
         #region Paste
 
         /// <summary>
-        /// Inserts source before target, or as target's last child; a cut source is moved.
+        /// Inserts source before target, or as target's child at its place in the schema order; a
+        /// cut source is moved, and removed once its copy stands.
         /// </summary>
         public void DoPaste(XETreeViewItem source, XETreeViewItem target, bool asChild)
         {
@@ -428,19 +473,15 @@ namespace valsafen.xml.editor
                 return;
             }
             XmlNode node = source.ucDetails.Handler.ModelNode(source);
-            int index = asChild ? -1 : parent.Items.IndexOf(target);
+            XEMenuItem entry = asChild && parent.MIChilds != null ? parent.MIChilds.Items.OfType<XEMenuItem>().FirstOrDefault(mi => mi.ElementName == source.ElementName) : null;
+            int index = !asChild ? parent.Items.IndexOf(target) : entry == null ? -1 : GetSchemaOrderIndex(parent, entry.BlockIndex, entry.ElementChildIndex);
+            XETreeViewItem item = PasteNode(node, parent, index);
             if (source.IsCut)
             {
-                XETreeViewItem oldParent = source.Parent as XETreeViewItem;
-                if (oldParent == parent && index > parent.Items.IndexOf(source))
-                {
-                    index--;
-                }
                 source.ucDetails.Handler.RemoveItem(source.Parent, source);
                 source.IsCut = false;
                 WindowMain.PasteObj = null;
             }
-            XETreeViewItem item = PasteNode(node, parent, index);
             parent.IsExpanded = true;
             item.IsSelected = true;
             TabItem.IsChanged = true;
@@ -453,7 +494,7 @@ namespace valsafen.xml.editor
             XmlDocument expanded = ContainsXInclude(tmp) ? ExpandXIncludes(tmp) : null;
             XmlNode xiInclude = XIncludingReader.IsXInclude(tmp.DocumentElement) ? tmp.DocumentElement : null;
             XmlElement shown = (expanded ?? tmp).DocumentElement;
-            XETreeViewItem item = AddItem(shown, parent, null, index, xiInclude);
+            XETreeViewItem item = AddItem(xiInclude == null ? tmp.DocumentElement : shown, parent, null, index, xiInclude);
             AddItems(shown.ChildNodes, item, xiInclude == null && expanded != null ? tmp.DocumentElement.ChildNodes : null);
             return item;
         }
@@ -616,7 +657,8 @@ namespace valsafen.xml.editor
             {
                 copy.RemoveChild(editor);
             }
-            return copy.InnerXml.Trim();
+            // CDATA holds the HTML itself; the rest is markup already.
+            return string.Concat(copy.ChildNodes.Cast<XmlNode>().Select(n => n is XmlCDataSection ? n.Value : n.OuterXml)).Trim();
         }
 
         /// <summary>
@@ -642,7 +684,7 @@ namespace valsafen.xml.editor
                 }
                 ComboBoxSchema.SelectedItem = TabItem.FileXSD;
                 XmlElement root = Document.DocumentElement;
-                ComboBoxSchema.IsEnabled = root != null && root.Attributes[XEUtils.ATTRIBUTE_NAME_NO_NAMESPACE_SCHEMA_LOCATION] == null;
+                ComboBoxSchema.IsEnabled = !WindowMain.IsReadOnly && root != null && root.Attributes[XEUtils.ATTRIBUTE_NAME_NO_NAMESPACE_SCHEMA_LOCATION] == null;
             }
             finally
             {
@@ -727,8 +769,8 @@ namespace valsafen.xml.editor
                         ParentXSDElementIsSequence = block.GetAttribute(XEXSDParser.ATTRIBUTE_NAME_VALSAFEN_TYPE) == "sequence",
                         ParentXSDElementIsChoice = block.Name == "choice",
                         ParentXSDElementBlockIndex = b,
-                        ParentXSDElementMinOccurs = block.HasAttribute("minOccurs") ? block.GetAttribute("minOccurs") : "1",
-                        ParentXSDElementMaxOccurs = block.HasAttribute("maxOccurs") ? block.GetAttribute("maxOccurs") : "1",
+                        ParentXSDElementMinOccurs = GetBlockOccurs(block, "minOccurs", XEXSDParser.ATTRIBUTE_NAME_VALSAFEN_MIN_OCCURS),
+                        ParentXSDElementMaxOccurs = GetBlockOccurs(block, "maxOccurs", XEXSDParser.ATTRIBUTE_NAME_VALSAFEN_MAX_OCCURS),
                         ChoiceIndex = ParseInt(element.GetAttribute(XEXSDParser.ATTRIBUTE_NAME_VALSAFEN_CHOICE_INDEX)),
                         ChoiceIndexNext = ParseInt(element.GetAttribute(XEXSDParser.ATTRIBUTE_NAME_VALSAFEN_CHOICE_INDEX_NEXT)),
                         ElementNameBefore = c > 0 ? ((XmlElement)elements[c - 1]).GetAttribute("name") : null,
@@ -761,21 +803,22 @@ namespace valsafen.xml.editor
             }
         }
 
+        /// <summary>
+        /// How often a block may occur: its own bound times that of the enclosing sequence, which
+        /// the parser writes on a choice block.
+        /// </summary>
+        private static string GetBlockOccurs(XmlElement block, string name, string valsafenName)
+        {
+            string own = block.HasAttribute(name) ? block.GetAttribute(name) : "1";
+            string outer = block.HasAttribute(valsafenName) ? block.GetAttribute(valsafenName) : "1";
+            return own == "unbounded" || outer == "unbounded" ? "unbounded" : (ParseInt(own) * ParseInt(outer)).ToString();
+        }
+
         private MenuItem CreateMenuItem(string header, string operation, XETreeViewItem item)
         {
             MenuItem mi = new MenuItem { Header = header, Tag = new object[] { operation, item } };
             mi.Click += EventMenuItemOperationClick;
             return mi;
-        }
-
-        /// <summary>
-        /// An empty document can take its first element from an import.
-        /// </summary>
-        private ContextMenu CreateEmptyTreeContextMenu()
-        {
-            ContextMenu menu = new ContextMenu();
-            menu.Items.Add(CreateMenuItem("Import xml...", OPERATION_IMPORT_XML_AS_CHILD, null));
-            return menu;
         }
 
         /// <summary>
@@ -849,17 +892,19 @@ namespace valsafen.xml.editor
         }
 
         /// <summary>
-        /// Whether one more child for the entry fits, not counting the excluded item.
+        /// Whether one more child for the entry fits, not counting the excluded item. A choice
+        /// that repeats may be taken again, each time with any of its elements.
         /// </summary>
         private static bool AllowAdd(XETreeViewItem item, XEMenuItem mi, XETreeViewItem excluded)
         {
             List<XETreeViewItem> children = item.Items.OfType<XETreeViewItem>().Where(c => c != excluded).ToList();
+            int repeat = !mi.IsChoice ? 1 : mi.ParentXSDElementMaxOccurs == "unbounded" ? int.MaxValue : Math.Max(ParseInt(mi.ParentXSDElementMaxOccurs), 1);
             int max;
-            if (!mi.IsUnbounded && int.TryParse(mi.MaxOccurs, out max) && children.Count(c => c.ElementName == mi.ElementName) >= max)
+            if (!mi.IsUnbounded && int.TryParse(mi.MaxOccurs, out max) && children.Count(c => c.ElementName == mi.ElementName) >= (long)max * repeat)
             {
                 return false;
             }
-            if (mi.IsChoice && (mi.ParentXSDElementMaxOccurs == "1" || mi.ParentXSDElementMaxOccurs == "0"))
+            if (mi.IsChoice && repeat == 1)
             {
                 foreach (XETreeViewItem c in children.Where(c => c.BlockIndex == mi.BlockIndex && c.ElementName != mi.ElementName))
                 {
@@ -870,6 +915,23 @@ namespace valsafen.xml.editor
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// The index of parent's first child that comes after the entry in the schema order; -1
+        /// when none does.
+        /// </summary>
+        private static int GetSchemaOrderIndex(XETreeViewItem parent, int blockIndex, int elementChildIndex)
+        {
+            for (int i = 0; i < parent.Items.Count; i++)
+            {
+                XETreeViewItem c = (XETreeViewItem)parent.Items[i];
+                if (c.BlockIndex > blockIndex || (c.BlockIndex == blockIndex && c.ElementChildIndex > elementChildIndex))
+                {
+                    return i;
+                }
+            }
+            return -1;
         }
 
         private static bool IsAncestor(XETreeViewItem ancestor, XETreeViewItem item)
@@ -903,17 +965,7 @@ namespace valsafen.xml.editor
                         element.SetAttribute(a.GetAttribute("name"), a.HasAttribute("fixed") ? a.GetAttribute("fixed") : a.GetAttribute("default"));
                     }
                 }
-                int index = -1;
-                for (int i = 0; i < parent.Items.Count; i++)
-                {
-                    XETreeViewItem c = (XETreeViewItem)parent.Items[i];
-                    if (c.BlockIndex > mi.BlockIndex || (c.BlockIndex == mi.BlockIndex && c.ElementChildIndex > mi.ElementChildIndex))
-                    {
-                        index = i;
-                        break;
-                    }
-                }
-                XETreeViewItem item = AddItem(element, parent, null, index, null);
+                XETreeViewItem item = AddItem(element, parent, null, GetSchemaOrderIndex(parent, mi.BlockIndex, mi.ElementChildIndex), null);
                 parent.IsExpanded = true;
                 item.IsSelected = true;
                 TabItem.IsChanged = true;
