@@ -60,6 +60,8 @@ namespace valsafen.Tests
         {
             XElement doc = Convert("a < b & \"c\" 'd' &lt;e&gt; &unknown;");
             Assert.Equal("a < b & \"c\" 'd' <e> &unknown;", Text(doc));
+            // A leading "{" would start a markup extension in XAML.
+            Assert.Equal("{}{id} is the key", Text(Convert("{id} is the key")));
         }
 
         [Fact]

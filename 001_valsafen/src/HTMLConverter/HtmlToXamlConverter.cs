@@ -297,12 +297,13 @@ namespace HTMLConverter {
         }
 
         /// <summary>
-        /// The text goes in the Text attribute, where XAML keeps white space as it is.
+        /// The text goes in the Text attribute, where XAML keeps white space as it is; "{}" in
+        /// front keeps a leading "{" from being read as a markup extension.
         /// </summary>
         private static void WriteRun(XmlWriter writer, string text) {
             if (text.Length > 0) {
                 writer.WriteStartElement("Run", XAML_NAMESPACE);
-                writer.WriteAttributeString("Text", text);
+                writer.WriteAttributeString("Text", text.StartsWith("{") ? "{}" + text : text);
                 writer.WriteEndElement();
             }
         }

@@ -258,7 +258,8 @@ namespace valsafen.xml.editor
 				// its caption is set here.
 				this.CheckBoxRelative.Content = "relative to " + XEUtils.NormalizeName4Show(_handler.TabItem.FileInfoXML.FullName);
 
-				_changed = false;
+				// A window opened with a file has its include ready to be written.
+				_changed = _includeFile != null;
 			}
 			catch (System.Exception ex)
 			{

@@ -107,10 +107,13 @@ namespace valsafen.xml.editor.usercontrols
                     }
                 }
 
+                // The config names a simple type or simple content by "type" or "restriction"; an
+                // element of a named simpleType gets neither, nor a complex type or attributes.
                 bool simple = ConfigNode == null
                     ? node != null && !node.ChildNodes.OfType<XmlElement>().Any()
-                    : Handler.GetConfigBlocks(ConfigNode).Count == 0 && Handler.GetComplexType(ConfigNode) == null &&
-                      (ConfigNode.Attributes["type"] != null || ConfigNode.SelectSingleNode("restriction") != null);
+                    : Handler.GetConfigBlocks(ConfigNode).Count == 0 &&
+                      (ConfigNode.Attributes["type"] != null || ConfigNode.SelectSingleNode("restriction") != null ||
+                       Handler.GetComplexType(ConfigNode) == null && Handler.GetConfigAttributes(ConfigNode).Count == 0);
                 if (simple && node != null)
                 {
                     LabelText.Visibility = Visibility.Visible;
@@ -136,7 +139,8 @@ namespace valsafen.xml.editor.usercontrols
             {
                 return;
             }
-            foreach (XETreeViewItem c in CurrentItem.Items.OfType<XETreeViewItem>())
+            List<XETreeViewItem> childs = CurrentItem.Items.OfType<XETreeViewItem>().ToList();
+            foreach (XETreeViewItem c in childs)
             {
                 ListViewChilds.Items.Add(new XEObject(c.ElementName, c.ConfigNode)
                 {
@@ -149,7 +153,7 @@ namespace valsafen.xml.editor.usercontrols
                     IsSequence = c.IsSequence,
                     IsChoice = c.IsChoice,
                     IsUnbounded = c.IsUnbounded,
-                    IsVisible = true
+                    IsVisible = childs.Any(o => o != c && IsSameEntry(o, c))
                 });
             }
         }
@@ -186,6 +190,51 @@ namespace valsafen.xml.editor.usercontrols
             }
             item.BringIntoView();
             item.Focus();
+        }
+
+        #endregion
+
+        #region Child order
+
+        /// <summary>
+        /// Children of the same schema entry: same block and child index.
+        /// </summary>
+        private static bool IsSameEntry(XETreeViewItem a, XETreeViewItem b)
+        {
+            return a.BlockIndex == b.BlockIndex && a.ElementChildIndex == b.ElementChildIndex;
+        }
+
+        /// <summary>
+        /// Moves a child one place past its next neighbour of the same schema entry, up (-1) or
+        /// down (1), in the document and in the tree.
+        /// </summary>
+        private void MoveChild(XETreeViewItem child, int direction)
+        {
+            ItemCollection items = CurrentItem.Items;
+            int i = items.IndexOf(child) + direction;
+            while (i >= 0 && i < items.Count && !IsSameEntry((XETreeViewItem)items[i], child))
+            {
+                i += direction;
+            }
+            if (!IsEditable || i < 0 || i >= items.Count)
+            {
+                return;
+            }
+            XETreeViewItem neighbour = (XETreeViewItem)items[i];
+            XmlNode model = Handler.ModelNode(child);
+            XmlNode other = Handler.ModelNode(neighbour);
+            if (direction < 0)
+            {
+                model.ParentNode.InsertBefore(model, other);
+            }
+            else
+            {
+                model.ParentNode.InsertAfter(model, other);
+            }
+            items.Remove(child);
+            items.Insert(items.IndexOf(neighbour) + (direction < 0 ? 0 : 1), child);
+            ShowChilds();
+            Handler.TabItem.IsChanged = true;
         }
 
         #endregion
@@ -281,7 +330,7 @@ namespace valsafen.xml.editor.usercontrols
             {
                 hints.Children.Add(new TextBlock { Text = "default: " + xeo.DefaultValue, Foreground = System.Windows.Media.Brushes.Gray, Margin = new Thickness(5, 0, 0, 0) });
             }
-            if (xeo.IsSchemaKey)
+            if (xeo.IsSchemaKey && Handler.GetRoot().ConfigNode.SelectSingleNode("keys/keyref[@refer='" + xeo.SchemaKey + "']") != null)
             {
                 Button usages = new Button { Content = "Usages", Tag = xeo, Margin = new Thickness(5, 0, 0, 0), ToolTip = "Usages of key " + xeo.SchemaKey };
                 usages.Click += EventButtonUsagesClick;
@@ -464,6 +513,30 @@ namespace valsafen.xml.editor.usercontrols
             {
                 XEObject xeo = (XEObject)((Button)sender).Tag;
                 Handler.TabItem.WindowMain.Usages.Find(this, new ArrayList { xeo.Tag, xeo });
+            }
+            catch (Exception ex)
+            {
+                VALSAFENUtils.ShowException(ex);
+            }
+        }
+
+        private void EventButtonChildUpClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                MoveChild((XETreeViewItem)((XEObject)((Button)sender).Tag).Tag, -1);
+            }
+            catch (Exception ex)
+            {
+                VALSAFENUtils.ShowException(ex);
+            }
+        }
+
+        private void EventButtonChildDownClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                MoveChild((XETreeViewItem)((XEObject)((Button)sender).Tag).Tag, 1);
             }
             catch (Exception ex)
             {
