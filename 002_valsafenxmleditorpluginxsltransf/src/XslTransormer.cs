@@ -67,7 +67,7 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
         public void ProcessCurrentTabXml(bool isNew, FileInfo xml, string xsd, XmlDocument doc)
         {
             IsNew = isNew;
-            XmlFile = xml;
+            SetXmlFile(xml);
             XsdFilePath = xsd;
             XmlDoc = doc;
             new WindowMain { Handler = this, Owner = AppWindow }.Show();
@@ -90,7 +90,7 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
             {
                 return;
             }
-            XmlFile = xml;
+            SetXmlFile(xml);
             XsdFilePath = xsd;
             SetProfileValues(resolver);
             bool ok = Convert();
@@ -142,6 +142,7 @@ namespace valsafen.xml.editor.plugin.xsl.transformer
         public bool Convert()
         {
             string outputDirectory = string.IsNullOrEmpty(OutputDirectory) ? XmlFile.DirectoryName : OutputDirectory;
+            Directory.CreateDirectory(outputDirectory);
             if (IsCmdExecution)
             {
                 if (string.IsNullOrEmpty(CmdFile) || !File.Exists(CmdFile))

@@ -17,6 +17,8 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter {
     public partial class WindowYadeConverter : Window {
         public YadeConverter Handler { get; set; }
         YadeConverter.ProfileValueResolver _current;
+        // The temporary copy that this window converts; the handler may since have let it go.
+        System.IO.FileInfo _xmlTmpFile;
 
         public WindowYadeConverter() {
             this.InitializeComponent();
@@ -67,6 +69,7 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter {
             e.Handled = true;
             try {
                 if (this.Handler == null) return;
+                this._xmlTmpFile = this.Handler.XmlTmpFile;
                 this.Title = "YADE Xml2Ini Converter: " + XEUtils.NormalizeName4Show(this.Handler.XmlFile.Name);
                 this.LabelTransformFile.Content = XEUtils.NormalizeName4Show(this.Handler.XmlFile.Name);
                 this.SetProfiles();
@@ -102,11 +105,11 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter {
                 // Settings are saved first, so a failure while cleaning up cannot lose profile
                 // changes.
                 ConverterSettings.Default.Save();
-                if (this.Handler != null && this.Handler.XmlTmpFile != null) {
+                if (this._xmlTmpFile != null) {
                     // Failure to delete the temporary file is ignored, so closing is never blocked
                     // by it.
                     try {
-                        if (this.Handler.XmlTmpFile.Exists) this.Handler.XmlTmpFile.Delete();
+                        if (this._xmlTmpFile.Exists) this._xmlTmpFile.Delete();
                     }
                     catch (Exception) { }
                 }

@@ -10,14 +10,12 @@ using valsafen.util;
 
 #endregion
 
-namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
-{
+namespace valsafen.xml.editor.plugin.yade.xml2ini.converter {
     /// <summary>
     /// Plug-in that converts the open YADE settings file to an INI file with the Java xml2ini
     /// converter of its lib folder.
     /// </summary>
-    public class YadeConverter : XEPluginBase, IXEPlugin
-    {
+    public class YadeConverter : XEPluginBase, IXEPlugin {
         #region Constants
 
         public const string PROFILE_NEW_NAME = "New";
@@ -28,11 +26,10 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
 
         #region Constructors
 
-        public YadeConverter()
-        {
-            Title = NAME;
-            Extension = ".ini";
-            SetAutosaveNotificationWindowAsNormal();
+        public YadeConverter() {
+            this.Title = NAME;
+            this.Extension = ".ini";
+            this.SetAutosaveNotificationWindowAsNormal();
         }
 
         #endregion
@@ -55,7 +52,7 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
 
         public ToolTip ToolBarToolTip { get { return new ToolTip { Content = "Convert the current XML file to INI" }; } }
 
-        public ToolTip MenuBarToolTip { get { return ToolBarToolTip; } }
+        public ToolTip MenuBarToolTip { get { return this.ToolBarToolTip; } }
 
         public MenuItem ContextMenuItem { get { return null; } }
 
@@ -67,46 +64,41 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
         /// A tab with unsaved edits is written to a temporary file, which is converted in its
         /// place; the window deletes it when it closes.
         /// </summary>
-        public void ProcessCurrentTabXml(bool isNew, FileInfo xml, string xsd, XmlDocument doc)
-        {
-            IsNew = isNew;
-            XmlFile = xml;
-            XsdFilePath = xsd;
-            XmlDoc = doc;
-            XmlTmpFile = null;
-            if (isNew && doc != null)
-            {
-                XmlTmpFile = GetTempFilePathWithExtension(".xml");
-                doc.Save(XmlTmpFile.FullName);
+        public void ProcessCurrentTabXml(bool isNew, FileInfo xml, string xsd, XmlDocument doc) {
+            this.IsNew = isNew;
+            this.SetXmlFile(xml);
+            this.XsdFilePath = xsd;
+            this.XmlDoc = doc;
+            this.XmlTmpFile = null;
+            if (isNew && doc != null) {
+                this.XmlTmpFile = GetTempFilePathWithExtension(".xml");
+                doc.Save(this.XmlTmpFile.FullName);
             }
-            new WindowYadeConverter { Handler = this, Owner = AppWindow }.Show();
+            new WindowYadeConverter { Handler = this, Owner = this.AppWindow }.Show();
         }
 
         /// <summary>
         /// Converts the saved file when its profile says so, with a desktop alert on request.
         /// </summary>
-        public void AutosaveCurrentTabXml(FileInfo xml, string xsd)
-        {
-            InitUserSettings();
-            string profile = GetUserSettingValue(ConverterSettings.Default.Files2Profile, xml.FullName);
-            if (profile == null)
-            {
+        public void AutosaveCurrentTabXml(FileInfo xml, string xsd) {
+            this.InitUserSettings();
+            string profile = this.GetUserSettingValue(ConverterSettings.Default.Files2Profile, xml.FullName);
+            if (profile == null) {
                 return;
             }
             ProfileValueResolver resolver = new ProfileValueResolver();
-            resolver.ResolveFromString(profile, GetUserSettingValue(ConverterSettings.Default.Profiles, profile));
-            if (!resolver.IsAutotransform)
-            {
+            resolver.ResolveFromString(profile, this.GetUserSettingValue(ConverterSettings.Default.Profiles, profile));
+            if (!resolver.IsAutotransform) {
                 return;
             }
-            XmlFile = xml;
-            XmlTmpFile = null;
-            XsdFilePath = xsd;
-            SetProfileValues(resolver);
-            bool ok = Convert(xsd);
-            if (resolver.IsAutotransformNotification)
-            {
-                CreateAutosaveAlert(ok, xml.Name + " converted to " + OutputFile.FullName, "Conversion of " + xml.Name + " failed.");
+            this.SetXmlFile(xml);
+            this.XmlTmpFile = null;
+            this.XsdFilePath = xsd;
+            this.SetProfileValues(resolver);
+            bool ok = this.Convert(xsd);
+            if (resolver.IsAutotransformNotification) {
+                this.CreateAutosaveAlert(ok, xml.Name + " converted" + (this.OutputFile == null ? "" : " to " + this.OutputFile.FullName),
+                    "Conversion of " + xml.Name + " failed.");
             }
         }
 
@@ -120,40 +112,35 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
 
         #region Public Methods
 
-        public void SetProfileValues(ProfileValueResolver resolver)
-        {
-            Profile = resolver.Profile;
+        public void SetProfileValues(ProfileValueResolver resolver) {
+            this.Profile = resolver.Profile;
         }
 
-        public void InitUserSettings()
-        {
-            InitUserSettings(ConverterSettings.Default);
+        public void InitUserSettings() {
+            this.InitUserSettings(ConverterSettings.Default);
         }
 
         /// <summary>
         /// Runs the converter with the schema, the XML file (or its temporary copy) and the INI
         /// file beside the XML file; true when it succeeded.
         /// </summary>
-        public bool Convert(string xsd)
-        {
-            if (!CheckJava())
-            {
+        public bool Convert(string xsd) {
+            if (!this.CheckJava()) {
                 return false;
             }
-            FileInfo source = XmlTmpFile ?? XmlFile;
-            OutputFile = new FileInfo(Path.ChangeExtension(XmlFile.FullName, Extension));
-            string arguments = "-cp \"" + GetJavaClassPath() + "\" "
+            FileInfo source = this.XmlTmpFile ?? this.XmlFile;
+            this.OutputFile = new FileInfo(Path.ChangeExtension(this.XmlFile.FullName, this.Extension));
+            string arguments = "-cp \"" + this.GetJavaClassPath() + "\" "
                                + CONVERTER_MAIN_CLASS
-                               + " \"" + xsd + "\" \"" + source.FullName + "\" \"" + OutputFile.FullName + "\"";
-            return RunProcess(JavaExe, arguments, XmlFile.DirectoryName);
+                               + " \"" + xsd + "\" \"" + source.FullName + "\" \"" + this.OutputFile.FullName + "\"";
+            return this.RunProcess(this.JavaExe, arguments, this.XmlFile.DirectoryName);
         }
 
         /// <summary>
         /// Error lines in red, warnings in tomato, the rest in black.
         /// </summary>
-        public override Paragraph CreateRichParagraph(string line)
-        {
-            return CreateColouredParagraph(line);
+        public override Paragraph CreateRichParagraph(string line) {
+            return this.CreateColouredParagraph(line);
         }
 
         #endregion
@@ -163,39 +150,33 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter
         /// <summary>
         /// The values of one profile and their stored form: "key=value" pairs separated by ";".
         /// </summary>
-        public class ProfileValueResolver
-        {
+        public class ProfileValueResolver {
             public string Profile { get; set; }
 
             public bool IsAutotransform { get; set; }
 
             public bool IsAutotransformNotification { get; set; }
 
-            public void SetDefaults(string profile)
-            {
-                Profile = profile;
-                IsAutotransform = false;
-                IsAutotransformNotification = true;
+            public void SetDefaults(string profile) {
+                this.Profile = profile;
+                this.IsAutotransform = false;
+                this.IsAutotransformNotification = true;
             }
 
-            public string Convert2String()
-            {
-                return "IsAutotransform=" + IsAutotransform + ";IsAutotransformNotification=" + IsAutotransformNotification;
+            public string Convert2String() {
+                return "IsAutotransform=" + this.IsAutotransform + ";IsAutotransformNotification=" + this.IsAutotransformNotification;
             }
 
             /// <summary>
             /// Takes the profile's values from its stored form; missing values keep their
             /// defaults.
             /// </summary>
-            public void ResolveFromString(string name, string value)
-            {
-                SetDefaults(name);
-                foreach (var pair in ResolveProfileValues(value))
-                {
-                    switch (pair.Key)
-                    {
-                        case "IsAutotransform": IsAutotransform = bool.Parse(pair.Value); break;
-                        case "IsAutotransformNotification": IsAutotransformNotification = bool.Parse(pair.Value); break;
+            public void ResolveFromString(string name, string value) {
+                this.SetDefaults(name);
+                foreach (var pair in ResolveProfileValues(value)) {
+                    switch (pair.Key) {
+                        case "IsAutotransform": this.IsAutotransform = bool.Parse(pair.Value); break;
+                        case "IsAutotransformNotification": this.IsAutotransformNotification = bool.Parse(pair.Value); break;
                     }
                 }
             }

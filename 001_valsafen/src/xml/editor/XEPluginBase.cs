@@ -217,6 +217,18 @@ namespace valsafen.xml.editor {
         }
 
         /// <summary>
+        /// The file that the plug-in works on; the output and the log of another file's run are
+        /// dropped, so that a window shows this file's state only.
+        /// </summary>
+        public void SetXmlFile(FileInfo xml) {
+            if (this.XmlFile == null || xml == null || !this.XmlFile.FullName.Equals(xml.FullName, StringComparison.OrdinalIgnoreCase)) {
+                this.OutputFile = null;
+                this.ProcessOutput = null;
+            }
+            this.XmlFile = xml;
+        }
+
+        /// <summary>
         /// The desktop alert after an autosave run: the message, or the error message in the
         /// error colours when the run failed.
         /// </summary>
