@@ -86,6 +86,7 @@ namespace valsafen.xml.editor
             Title = isReadOnly ? "XML Editor (read-only)" : "XML Editor";
             foreach (XETabItem tab in TabControlLeft.Items)
             {
+                tab.Handler.SetComboBoxSchemaValues();
                 tab.UCDetails.ShowDetails(tab.TreeView.SelectedItem as XETreeViewItem);
             }
         }
