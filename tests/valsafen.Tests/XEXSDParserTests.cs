@@ -101,11 +101,32 @@ namespace valsafen.Tests
         [Theory]
         [InlineData("xsd/xs/main.xsd")]
         [InlineData("xsd/xsd/main.xsd")]
+        [InlineData("xsd/import/main.xsd")]
         public void IncludedDefinitionsAreFoundWithEitherPrefix(string file)
         {
             XEXSDParser parser = Parse(file);
             Assert.Equal("ItemType", Config(parser, "element[@name='root']/childs/sequence/element[@name='item']").GetAttribute("complexType"));
             Assert.NotNull(Config(parser, "complexType[@name='ItemType']/attributes/attribute[@name='value']"));
+        }
+
+        [Fact]
+        public void RecursiveRefEndsAndElementsAfterAnnotationOrAnyAreKept()
+        {
+            XmlElement folder = Config(Parse("xsd/structures.xsd"), "element[@name='folder']");
+            Assert.Equal("label folder derived", string.Join(" ", Names(folder.SelectSingleNode("childs/sequence"))));
+            // The ref is expanded once; inside that expansion it is recorded by name only.
+            XmlElement inner = (XmlElement)folder.SelectSingleNode("childs/sequence/element[@name='folder']");
+            Assert.Equal("label folder derived", string.Join(" ", Names(inner.SelectSingleNode("childs/sequence"))));
+            Assert.Null(inner.SelectSingleNode("childs/sequence/element[@name='folder']/childs"));
+        }
+
+        [Fact]
+        public void DerivedTypeHoldsTheBaseSequenceThenItsOwn()
+        {
+            XmlNodeList blocks = Config(Parse("xsd/structures.xsd"), "complexType[@name='DerivedType']/childs").ChildNodes;
+            Assert.Equal(2, blocks.Count);
+            Assert.Equal("sequence a", blocks[0].Name + " " + string.Join(" ", Names(blocks[0])));
+            Assert.Equal("sequence b", blocks[1].Name + " " + string.Join(" ", Names(blocks[1])));
         }
 
         [Fact]

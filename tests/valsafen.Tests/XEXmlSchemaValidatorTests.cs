@@ -34,11 +34,13 @@ namespace valsafen.Tests
             Assert.Equal("1-2-2", validator.PathOfLastNode);
         }
 
-        [Fact]
-        public void SchemaThatDoesNotCompileIsReported()
+        [Theory]
+        [InlineData("xsd/invalid.xsd")]
+        [InlineData("xsd/broken.xsd")]
+        public void SchemaThatDoesNotLoadOrCompileIsReported(string schema)
         {
             XEXmlSchemaValidator validator = new XEXmlSchemaValidator();
-            Assert.False(validator.ValidateXml(Load("<root/>"), TestData.Path("xsd/invalid.xsd")));
+            Assert.False(validator.ValidateXml(Load("<root/>"), TestData.Path(schema)));
             Assert.StartsWith("Exception while reading schema file.", validator.Error);
         }
     }

@@ -121,6 +121,9 @@ namespace valsafen.util {
                 if ((Math.Abs(currentPosition.Y - _lastMouseDown.Y) > _diffY)) {
                     proof = true;
                 }
+            } else {
+                // Both checks turned off: any move counts.
+                proof = true;
             }
             return proof;
         }
@@ -177,6 +180,7 @@ namespace valsafen.util {
                     MouseMoveAfter(sender, e);
                 }
             } catch (Exception ex) {
+                VALSAFENUtils.ShowException(ex);
             }
         }
 
@@ -241,6 +245,10 @@ namespace valsafen.util {
                 e.Handled = true;
                 this.DragOverAfter(_dragDropSourceObject, targetObject);
             } catch (Exception ex) {
+                // A failed check refuses the drop; it is not shown, as drag-over repeats with
+                // every move.
+                e.Effects = DragDropEffects.None;
+                e.Handled = true;
             }
         }
 
@@ -266,6 +274,7 @@ namespace valsafen.util {
                 }
                 this.DropAfter(sender, e);
             } catch (Exception ex) {
+                VALSAFENUtils.ShowException(ex);
             }
         }
 

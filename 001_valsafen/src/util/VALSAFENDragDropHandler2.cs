@@ -7,8 +7,6 @@ using System.Windows.Input;
 namespace valsafen.util{
     /// <summary>
     /// Turns a TreeView or ListView into a drag source and drop target, with hooks for subclasses.
-    /// Only drag-over and drop are wired here, so a drag starts only if another handler calls into
-    /// this type.
     /// </summary>
     public class VALSAFENDragDropHandler2 {
         #region attributes
@@ -22,12 +20,14 @@ namespace valsafen.util{
         #endregion
         #region constructor
         /// <summary>
-        /// Subscribes to the control's drag events and sets AllowDrop; the handlers stay attached
-        /// for the life of the control.
+        /// Subscribes to the control's mouse and drag events and sets AllowDrop; the handlers stay
+        /// attached for the life of the control.
         /// </summary>
         public VALSAFENDragDropHandler2(Control obj) {
             _dragDropControlObject = obj;
             _dragDropControlObject.AllowDrop = true;
+            _dragDropControlObject.PreviewMouseDown += new MouseButtonEventHandler(obj_MouseDown);
+            _dragDropControlObject.MouseMove += new MouseEventHandler(obj_MouseMove);
             _dragDropControlObject.DragOver += new DragEventHandler(obj_DragOver);
             _dragDropControlObject.Drop += new DragEventHandler(obj_Drop);
             _dragDropControlObject.DragEnter += new DragEventHandler(dragDropControlObject_DragEnter);
@@ -159,7 +159,7 @@ namespace valsafen.util{
                     this.mouseMoveAfter(sender, e);
                 }
             } catch (Exception ex) {
-
+                VALSAFENUtils.ShowException(ex);
             }
         }
 
@@ -189,6 +189,10 @@ namespace valsafen.util{
                 e.Handled = true;
                 this.dragOverAfter(_dragDropSourceObject, targetObject);
             } catch (Exception ex) {
+                // A failed check refuses the drop; it is not shown, as drag-over repeats with
+                // every move.
+                e.Effects = DragDropEffects.None;
+                e.Handled = true;
             }
         }
 
@@ -214,6 +218,7 @@ namespace valsafen.util{
                 }
                 this.dropAfter(sender, e);
             } catch (Exception ex) {
+                VALSAFENUtils.ShowException(ex);
             }
         }
 

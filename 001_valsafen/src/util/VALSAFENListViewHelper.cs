@@ -30,9 +30,9 @@ namespace valsafen.util {
                 throw new ArgumentOutOfRangeException("column");
             }
 
-            // ContainerFromItem returns null until the row has been generated, so this can be null
+            // ContainerFromIndex returns null until the row has been generated, so this can be null
             // for valid rows.
-            ListViewItem item = listView.ItemContainerGenerator.ContainerFromItem(listView.Items[row]) as ListViewItem;
+            ListViewItem item = listView.ItemContainerGenerator.ContainerFromIndex(row) as ListViewItem;
             if (item != null) {
                 GridViewRowPresenter griviewRowPresenter = GetFrameworkElementByName<GridViewRowPresenter>(item);
                 if (griviewRowPresenter != null) {

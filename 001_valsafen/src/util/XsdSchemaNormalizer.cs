@@ -15,14 +15,17 @@ namespace valsafen.util {
                 
                 XmlSchemaSet schemaSet = new XmlSchemaSet();
                 schemaSet.XmlResolver = new XmlUrlResolver();
-                schemaSet.Add(XmlSchema.Read(XmlReader.Create(url), null));
+                XmlSchema mainSchema;
+                using (XmlReader reader = XmlReader.Create(url))
+                    mainSchema = schemaSet.Add(XmlSchema.Read(reader, null));
                 schemaSet.Compile();
                 doc = new XmlDocument();
                 foreach (XmlSchema xs in schemaSet.Schemas()) {
+                    // Imported schemas sit in the set beside the one at url; only that one is
+                    // written, and its imports stay as entries.
+                    if (xs != mainSchema)
+                        continue;
                     XmlSchemaIncludeNormalizer.BuildIncludeFreeXmlSchema(xs).Write(writer);
-                    // The writer holds all text written so far, so each later schema is loaded
-                    // together with the previous ones, and the loaded document is replaced each
-                    // time.
                     StringReader sr = new StringReader(writer.ToString());
                     doc.Load(sr);
                     sr.Close();

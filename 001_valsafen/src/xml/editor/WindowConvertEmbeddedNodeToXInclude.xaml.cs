@@ -86,10 +86,10 @@ namespace valsafen.xml.editor
 			
 			OpenFileDialog od = new OpenFileDialog();
 			od.Filter = "XML-Files, (*.xml)|*.xml|All files, (*.*)|*.*";
-			od.Multiselect = true;
+			// One node is replaced by one include, so one file is picked.
+			od.Multiselect = false;
 			
 			bool? bResult = od.ShowDialog(this);
-			// Only od.FileName is passed on, even though several files can be picked.
 			if (bResult != true) { return; }
 
 			this.Close();

@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using GotDotNet.XInclude;
+using System.Security;
 using System.Security.Permissions;
 using valsafen.util;
 
@@ -210,13 +211,15 @@ namespace valsafen.xml.editor
 		{
 			try
 			{
+				// Without an item the include is added at the top of the tree.
+				string itemName = _item == null ? "" : XEUtils.NormalizeName4Show(_item.ElementName);
 				this.Title = "xi:include ";
-				this.Title += (_operation.Equals("xml_editor_operation_xinclude_file_as_child") ? "as \"" + XEUtils.NormalizeName4Show(_item.ElementName) + "\" child node" : "and replace \"" + XEUtils.NormalizeName4Show(_item.ElementName) + "\" node");
+				this.Title += (_operation.Equals("xml_editor_operation_xinclude_file_as_child") ? "as \"" + itemName + "\" child node" : "and replace \"" + itemName + "\" node");
 
 
 				// An existing include's href and xpointer are loaded first. An explicit
 				// includeFile then overrides the href.
-				if (_item.IsXInclude && _item.XIncludeNode != null && _item.XIncludeNode.Attributes != null)
+				if (_item != null && _item.IsXInclude && _item.XIncludeNode != null && _item.XIncludeNode.Attributes != null)
 				{
 					if (_item.XIncludeNode.Attributes["href"] != null)
 					{
@@ -318,7 +321,7 @@ namespace valsafen.xml.editor
 		{
 			StringBuilder sb = new StringBuilder("<?xml version=\"1.0\" encoding=\"" + _handler.XmlEncoding + "\"?>");
 			sb.Append(System.Environment.NewLine);
-			sb.Append("<xi:include href=\"" + TextBoxHref.Text + "\" parse=\"xml\" xmlns:xi=\"http://www.w3.org/2001/XInclude\"");
+			sb.Append("<xi:include href=\"" + SecurityElement.Escape(TextBoxHref.Text) + "\" parse=\"xml\" xmlns:xi=\"http://www.w3.org/2001/XInclude\"");
 
 			if (string.IsNullOrEmpty(TextBoxXpointer.Text))
 			{
@@ -327,7 +330,7 @@ namespace valsafen.xml.editor
 			else
 			{
 				sb.Append(System.Environment.NewLine);
-				sb.Append("                   xpointer=\"" + TextBoxXpointer.Text + "\"");
+				sb.Append("                   xpointer=\"" + SecurityElement.Escape(TextBoxXpointer.Text) + "\"");
 				sb.Append(System.Environment.NewLine);
 				sb.Append(" />");
 			}

@@ -79,7 +79,14 @@ namespace valsafen.xml.editor
             if (e.Key.Equals(Key.Return))
             {
                 e.Handled = true;
-                Search();
+                try
+                {
+                    Search();
+                }
+                catch (Exception ex)
+                {
+                    VALSAFENUtils.ShowException(ex);
+                }
             }
             else if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.F)
             {

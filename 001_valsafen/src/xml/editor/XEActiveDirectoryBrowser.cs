@@ -40,12 +40,11 @@ namespace valsafen.xml.editor
                         throw new Exception("DirectoryObjectPickerDialog return no results");
                     }
 
+                    picker.Dispose();
                     return getSidFromPath(computers[0].Path);
                 }
                 else
                 {
-                    // The picker is disposed only on cancel; the OK path returns without disposing
-                    // it.
                     picker.Dispose();
                 }
                 // Null means the user cancelled the dialog.
@@ -87,15 +86,15 @@ namespace valsafen.xml.editor
         {
             try
             {
-                // Unlike the other lookups, a failure here is not thrown: the exception message is
-                // returned in place of a SID string, so callers cannot tell the two apart by type.
+                // Translate throws when the account cannot be mapped to a SID; the exception is
+                // rewrapped with the same message.
                 NTAccount acc = new NTAccount(account);
                 SecurityIdentifier sid = (SecurityIdentifier)acc.Translate(typeof(SecurityIdentifier));
                 return sid.Value;
             }
             catch (System.Exception e)
             {
-                return e.Message;
+                throw new System.Exception(e.Message, e);
             }
         }
 
@@ -108,17 +107,19 @@ namespace valsafen.xml.editor
         {
             try
             {
-                DirectoryEntry ent = new DirectoryEntry(path);
-                if (ent != null && ent.Properties != null)
+                using (DirectoryEntry ent = new DirectoryEntry(path))
                 {
-                    // objectSid holds the binary SID; the conversion starts at offset 0 and
-                    // returns the string form. An entry without objectSid makes the index throw,
-                    // and that is rewrapped.
-                    return new SecurityIdentifier((byte[])ent.Properties["objectSid"][0], 0).Value;
-                }
-                else
-                {
-                    throw new Exception("DirectoryEntry or Properties for path " + path + " is null");
+                    if (ent != null && ent.Properties != null)
+                    {
+                        // objectSid holds the binary SID; the conversion starts at offset 0 and
+                        // returns the string form. An entry without objectSid makes the index
+                        // throw, and that is rewrapped.
+                        return new SecurityIdentifier((byte[])ent.Properties["objectSid"][0], 0).Value;
+                    }
+                    else
+                    {
+                        throw new Exception("DirectoryEntry or Properties for path " + path + " is null");
+                    }
                 }
             }
             catch (System.Exception e)

@@ -35,7 +35,7 @@ namespace valsafen.xml.editor {
 
 		static XETextBlockAutoShrink() {
 			// Override the metadata of the Text property.
-			TextBlock.TextProperty.OverrideMetadata(
+			TextBox.TextProperty.OverrideMetadata(
 				typeof (XETextBlockAutoShrink),
 				new FrameworkPropertyMetadata(TextPropertyChanged)
 			);

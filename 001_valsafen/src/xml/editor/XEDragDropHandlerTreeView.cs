@@ -245,6 +245,7 @@ namespace valsafen.xml.editor
             if (_lastTargetItem != null)
             {
                 UnsetDragDropStyle(_lastTargetItem);
+                _lastTargetItem = null;
             }
             e.Handled = true;
         }

@@ -38,7 +38,7 @@ namespace valsafen.xml.editor
         {
             if (IsMatchWholeWord)
             {
-                pattern = "^" + pattern + "$";
+                pattern = "^(?:" + pattern + ")$";
             }
 
             return Regex.Match(input, pattern, _regexOptions).Success;

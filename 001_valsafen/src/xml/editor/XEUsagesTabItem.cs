@@ -163,7 +163,7 @@ namespace valsafen.xml.editor
             // refers to this key.
             string select = "./schema/element[@name='" + itemRoot.ElementName + "']/keys/keyref[@refer='" + xeo.SchemaKey + "']/selector/@xpath";
             XmlNodeList xmlNodes = _ucDetails.ConfigNode.OwnerDocument.SelectNodes(select);
-            if (xmlNodes == null)
+            if (xmlNodes == null || xmlNodes.Count == 0)
                 throw new Exception("schema keyref refer " + xeo.SchemaKey + " not found: " + select);
 
             ArrayList keyNodes = new ArrayList();

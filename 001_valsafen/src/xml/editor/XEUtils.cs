@@ -312,6 +312,12 @@ namespace valsafen.xml.editor
 			try {
 				XEToolTip toolTip = (XEToolTip)sender;
 				toolTip.IsOpen = false;
+				// Opening builds a new browser, so the closed one is released.
+				IDisposable host = toolTip.Content as IDisposable;
+				toolTip.Content = null;
+				if ( host != null ) {
+					host.Dispose();
+				}
 			}
 			catch ( Exception ) {
 			}
@@ -353,6 +359,7 @@ namespace valsafen.xml.editor
 		{
 			string htmlValue = PrepareContent4WebBrowser( val );
 			wb.NavigateToString( "<html><header><meta charset=\"utf-8\" /></header><body style=\"background:#a3c2ea;font-size:10pt;font-family:Arial;margin:0 0 0 5;padding:0;height:100%;width:100%;scroll:no;overflow:hidden;\">" + htmlValue + "</body></html>" );
+			wb.LoadCompleted -= WebBrowser_LoadCompleted;
 			wb.LoadCompleted += WebBrowser_LoadCompleted;
 		}
 

@@ -15,6 +15,9 @@ namespace valsafen.xml.editor
     {
         private XmlDocument _xmlDocument;
         private XETreeViewItem _item;
+        // The complexTypes whose children are being listed, outermost first; a type met again
+        // below itself is listed without its children, so a recursive type ends.
+        private List<String> _complexTypesListed = new List<String>();
 
         public XEXSDElement(XmlDocument xmlDocument, XETreeViewItem item)
         {
@@ -60,6 +63,7 @@ namespace valsafen.xml.editor
 
         private void GetChildElementsAsTreeViewItem(XmlNode node, TreeViewItem parentItem)
         {
+            int listed = _complexTypesListed.Count;
             XmlNodeList childList = GetChildNodes(node);
             if (childList != null)
             {
@@ -96,6 +100,7 @@ namespace valsafen.xml.editor
                     }
                 }
             }
+            _complexTypesListed.RemoveRange(listed, _complexTypesListed.Count - listed);
         }
 
         /// <summary>
@@ -129,6 +134,7 @@ namespace valsafen.xml.editor
         private StringBuilder GetChildElementsAsString(XmlNode node, int level)
         {
             StringBuilder sb = new StringBuilder();
+            int listed = _complexTypesListed.Count;
             XmlNodeList childList = GetChildNodes(node);
             if (childList != null)
             {
@@ -152,6 +158,7 @@ namespace valsafen.xml.editor
                     sb.Append(GetChildElementsAsString(child, level + 1));
                 }
             }
+            _complexTypesListed.RemoveRange(listed, _complexTypesListed.Count - listed);
             return sb;
         }
 
@@ -174,8 +181,9 @@ namespace valsafen.xml.editor
             if (childList == null || childList.Count == 0)
             {
                 XmlAttribute complexType = node.Attributes["complexType"];
-                if (complexType != null)
+                if (complexType != null && !_complexTypesListed.Contains(complexType.Value))
                 {
+                    _complexTypesListed.Add(complexType.Value);
                     // The complexType is looked up only among the direct children of the document
                     // element.
                     XmlNode complexTypeNode = _xmlDocument.DocumentElement.SelectSingleNode("./complexType[@name='" + complexType.Value + "']");

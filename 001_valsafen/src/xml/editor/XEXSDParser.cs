@@ -45,6 +45,8 @@ namespace valsafen.xml.editor
 
         private ObservableCollection<XEXSDParserKeySelector> _keySelectors = null;
         private ArrayList _passwordElements = null;
+        // Names of the ref elements whose expansion is under way, so a recursive ref ends.
+        private HashSet<String> _refsInExpansion = null;
 
         private String _writeDir = "./config";
 
@@ -79,6 +81,7 @@ namespace valsafen.xml.editor
                 _schemaPrefixOfNamespace = _xsdDoc.DocumentElement.GetPrefixOfNamespace(_schemaNamespaceURI);
                 _keySelectors = new ObservableCollection<XEXSDParserKeySelector>();
                 _passwordElements = new ArrayList();
+                _refsInExpansion = new HashSet<String>();
 
                 _configDoc = new XmlDocument();
                 _configDoc.AppendChild(_configDoc.CreateElement("schema"));
@@ -501,7 +504,7 @@ namespace valsafen.xml.editor
                                             {
                                                 if (cnNodeChild.Name.Contains("choice") || cnNodeChild.Name.Contains("sequence"))
                                                 {
-                                                    XmlElement configNodeSeqOrChoice = _configDoc.CreateElement(cnNodeChild.Name);
+                                                    XmlElement configNodeSeqOrChoice = _configDoc.CreateElement(cnNodeChild.LocalName);
                                                     for (int i = 0; i < cnNodeChild.Attributes.Count; i++)
                                                         configNodeSeqOrChoice.Attributes.Append(CreateAttribute(cnNodeChild.Attributes[i].Name, cnNodeChild.Attributes[i].Value));
 
@@ -527,10 +530,10 @@ namespace valsafen.xml.editor
 
                                     if (configNodeChildsNode != null)
                                     {
-                                        // The extension's own sequence is added only when no
-                                        // sequence exists yet in childs. If the base type already
-                                        // supplied one, the extension's elements are not added.
-                                        XmlNode configSequence = configNodeChildsNode.SelectSingleNode("./sequence");
+                                        // The extension's own sequence is added only when childs
+                                        // holds no sequence of its own yet; the base type's blocks
+                                        // copied above, marked with valsafen_type, come before it.
+                                        XmlNode configSequence = configNodeChildsNode.SelectSingleNode("./sequence[not(@" + ATTRIBUTE_NAME_VALSAFEN_TYPE + ")]");
                                         if (configSequence == null)
                                         {
                                             configSequence = _configDoc.CreateElement("sequence");
@@ -752,7 +755,8 @@ namespace valsafen.xml.editor
         private void HandleKeysChilds(XmlNode configKey, string xpath)
         {
             int lastIndex = xpath.LastIndexOf('/');
-            string subxpath = xpath.Substring(0, lastIndex);
+            // A bare "*" selects the children of the element that holds the key.
+            string subxpath = lastIndex < 0 ? configKey.ParentNode.ParentNode.Attributes["name"].Value : xpath.Substring(0, lastIndex);
             lastIndex = subxpath.LastIndexOf('/');
             string parentElement = subxpath.Substring(lastIndex + 1);
 
@@ -923,13 +927,18 @@ namespace valsafen.xml.editor
                         if (childNode.Name.Equals(GetElementNameWithNamespace("element")))
                         {
                             XmlNode refXmlElement = null;
+                            bool refExpanding = false;
                             if (refAttr != null)
                             {
                                 // A ref is resolved to the top-level element of that name so that
                                 // its definition is expanded. The attributes on the referencing
                                 // element, such as minOccurs and maxOccurs, are copied onto the
-                                // config element; ref itself is not copied.
+                                // config element; ref itself is not copied. A ref met again inside
+                                // its own expansion is recorded by name only.
                                 complexTypeChild = _xsdDoc.DocumentElement.SelectSingleNode("./" + GetElementNameWithNamespace("element") + "[@name='" + refAttr.Value + "']", _xnm);
+                                refExpanding = _refsInExpansion.Add(refAttr.Value);
+                                if (!refExpanding)
+                                    complexTypeChild = null;
 
                                 refXmlElement = CreateConfigElement();
                                 refXmlElement.Attributes.Append(CreateAttribute("name", refAttr.Value));
@@ -941,12 +950,14 @@ namespace valsafen.xml.editor
                                 }
                             }
 
-                            // An element preceded by another element, or by nothing, stays in the
+                            // An element preceded by anything but a sequence or choice, such as
+                            // another element, an annotation, a wildcard or nothing, stays in the
                             // current config container. An element that follows a sequence or
                             // choice starts a new container named after the XSD parent, added
                             // beside the current one. Later siblings then go into that new
                             // container.
-                            if (childPreviousSibling == null || childPreviousSibling.Name.Equals(GetElementNameWithNamespace("element")))
+                            if (childPreviousSibling == null || !(childPreviousSibling.Name.Equals(GetElementNameWithNamespace("sequence")) ||
+                                                                  childPreviousSibling.Name.Equals(GetElementNameWithNamespace("choice"))))
                             {
                                 if (refXmlElement == null)
                                     CreateConfigNode(complexTypeChild, configNode, null);
@@ -982,6 +993,8 @@ namespace valsafen.xml.editor
                                 // the original one.
                                 configNode = tmpConfigNode;
                             }
+                            if (refExpanding)
+                                _refsInExpansion.Remove(refAttr.Value);
                         }
                         else if (childNode.Name.Equals(GetElementNameWithNamespace("sequence")) ||
                                  childNode.Name.Equals(GetElementNameWithNamespace("choice")))

@@ -24,17 +24,18 @@ namespace valsafen.xml.editor
 
 			XmlSchemaSet schemas = new XmlSchemaSet();
 			settings.Schemas = schemas;
-			schemas.Add( null, schemaFilename );
 
 			settings.ValidationEventHandler += ValidationEventHandler;
 
 			XmlReader xmlReader = null;
 			try {
+				// A schema file that cannot be read or parsed fails here, and is reported as below.
+				schemas.Add( null, schemaFilename );
 				// Validation runs over the serialized InnerXml, so positions refer to a fresh
 				// parse, not to the loaded node objects.
 				xmlReader = XmlReader.Create( new StringReader( xmlDoc.InnerXml ), settings );
 			}
-			catch ( XmlSchemaValidationException ex ) {
+			catch ( Exception ex ) {
 				_error = "Exception while reading schema file.";
 				_error += Environment.NewLine;
 				_error += "Please check the validity of the schema file: ";
@@ -93,8 +94,9 @@ namespace valsafen.xml.editor
 					}
 				}
 			}
-			catch ( XmlException ) {
+			catch ( XmlException ex ) {
 				_failed = true;
+				_error += ( _error.Length > 0 ? Environment.NewLine + Environment.NewLine : "" ) + ex.Message;
 			}
 			finally {
 				xmlReader.Close();
