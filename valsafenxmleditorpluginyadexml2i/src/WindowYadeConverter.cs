@@ -85,9 +85,9 @@ namespace valsafen.xml.editor.plugin.yade.xml2ini.converter {
                 // The schema box is disabled, so the tooltip must be allowed on disabled controls
                 // to show the full path.
                 ToolTipService.SetShowOnDisabled(this.TextBoxXsdSchema, true);
-                // The tooltip stays visible for 20000 ms, which is 20 seconds, long enough to read
+                // The tooltip stays visible for 20 seconds, long enough to read
                 // a long schema path.
-                ToolTipService.SetShowDuration(this.TextBoxXsdSchema, 20000);
+                ToolTipService.SetShowDuration(this.TextBoxXsdSchema, XEUtils.TOOLTIP_DURATION);
                 // Opening the output is offered as soon as an earlier conversion result exists on
                 // disk.
                 if (this.Handler.OutputFile != null && this.Handler.OutputFile.Exists)

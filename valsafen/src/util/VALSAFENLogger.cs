@@ -165,7 +165,7 @@ namespace valsafen.util {
                     } else {
                         // Levels 1 to 9 are shown as "[debugN]"; level 0 is handled above.
                         log.Append("[debug");
-                        if (level == 0) {
+                        if (level == DEBUG) {
                             log.Append("]");
                         } else {
                             log.Append(level.ToString()).Append("]");

@@ -76,7 +76,7 @@ namespace valsafen.xml.editor
             tb.ToolTip = fdsv;
             ToolTipService.SetShowOnDisabled(tb, true); // to show a tool tip even when the button is disabled
             // Time in milliseconds, so the help tooltip stays open for 20 seconds.
-            ToolTipService.SetShowDuration(tb, 20000); // duration to show the tool tip
+            ToolTipService.SetShowDuration(tb, XEUtils.TOOLTIP_DURATION); // duration to show the tool tip
             Icon = tb;
         }
 
