@@ -96,7 +96,7 @@ namespace valsafen.xml.editor
             return FindFirstNextParent((XETreeViewItem)parent.Parent);
         }
 
-        private void Button_Click_1(object sender, System.Windows.RoutedEventArgs e)
+        private void EventButtonPreviousItemClick(object sender, System.Windows.RoutedEventArgs e)
         {
 
             TreeView tree = new TreeView();
@@ -121,7 +121,7 @@ namespace valsafen.xml.editor
             nextItem.IsSelected = true;
         }
 
-        private void Button_Click_2(object sender, System.Windows.RoutedEventArgs e)
+        private void EventButtonNextItemClick(object sender, System.Windows.RoutedEventArgs e)
         {
             TreeView tree = new TreeView();
             XETreeViewItem item = new XETreeViewItem();
